@@ -1,0 +1,3 @@
+public interface IBackScreen{
+  void BackedProcess(int id);
+}

@@ -135,8 +135,8 @@ public class EventEditController : MonoBehaviour, IBackScreen
 
             var before = this.AddInnerButton.GetComponent<Button>();
             // Only IF and IF_ELSE can hold child steps, so "add inside" is enabled only for those.
-            if (this.currentProcess.GetProcessType() == ProcessType.IF ||
-                this.currentProcess.GetProcessType() == ProcessType.IF_ELSE)
+            if (this.currentProcess.GetProcessType() == Process.IF_AND ||
+                this.currentProcess.GetProcessType() == Process.IF_OR)
             {
                 before.interactable = true;
             }
@@ -147,7 +147,7 @@ public class EventEditController : MonoBehaviour, IBackScreen
 
             var edit = this.EditButton.GetComponent<Button>();
             // END steps carry no value, so there is nothing to edit.
-            if (this.currentProcess.GetProcessType() == ProcessType.END)
+            if (this.currentProcess.GetProcessType() == Process.EXIT)
             {
                 edit.interactable = false;
             }

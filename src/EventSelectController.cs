@@ -50,20 +50,21 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
         // A cell's Index is its position in this array, so reordering the entries changes which
         // step each cell opens.
         this.processes = new ProcessListEntity[] {
-            new ProcessListEntity(processNum: ProcessType.MOVE_SCENE, viewType: SCENE),
-            new ProcessListEntity(processNum: ProcessType.SHOW_MESSAGE, viewType: BOTH),
-            new ProcessListEntity(processNum: ProcessType.SET_FLAG, viewType: BOTH),
-            new ProcessListEntity(processNum: ProcessType.ADD_ITEM, viewType: BOTH),
-            new ProcessListEntity(processNum: ProcessType.REMOVE_ITEM, viewType: BOTH),
-            new ProcessListEntity(processNum: ProcessType.ADD_ITEM_STATE, viewType: BOTH),
-            new ProcessListEntity(processNum: ProcessType.REMOVE_ITEM_STATE, viewType: BOTH),
-            new ProcessListEntity(processNum: ProcessType.CHANGE_SCENE_IMAGE, viewType: SCENE),
-            new ProcessListEntity(processNum: ProcessType.CHANGE_SCENE_IMAGE_RESET, viewType: SCENE),
-            new ProcessListEntity(processNum: ProcessType.CHANGE_SCENE_TO_IMAGE, viewType: SCENE),
-            new ProcessListEntity(processNum: ProcessType.CHANGE_ITEM_STATE, viewType: ITEM),
-            new ProcessListEntity(processNum: ProcessType.IF, viewType: BOTH),
-            new ProcessListEntity(processNum: ProcessType.IF_ELSE, viewType: BOTH),
-            new ProcessListEntity(processNum: ProcessType.END, viewType: BOTH)
+            new ProcessListEntity(processNum: Process.MOVE, viewType: SCENE),
+            new ProcessListEntity(processNum: Process.MESSAGE, viewType: BOTH),
+            new ProcessListEntity(processNum: Process.FLAG, viewType: BOTH),
+            new ProcessListEntity(processNum: Process.ADD_NUM, viewType: BOTH),
+            new ProcessListEntity(processNum: Process.CLEAR_NUM, viewType: BOTH),
+            new ProcessListEntity(processNum: Process.GET_ITEM, viewType: BOTH),
+            new ProcessListEntity(processNum: Process.DELETE_ITEM, viewType: BOTH),
+            new ProcessListEntity(processNum: Process.SHOW_IMAGE, viewType: SCENE),
+            new ProcessListEntity(processNum: Process.HIDE_IMAGE, viewType: SCENE),
+            new ProcessListEntity(processNum: Process.CHANGE_IMAGE, viewType: SCENE),
+            new ProcessListEntity(processNum: Process.CHANGE_STATE, viewType: ITEM),
+            new ProcessListEntity(processNum: Process.IF_AND, viewType: BOTH),
+            new ProcessListEntity(processNum: Process.IF_OR, viewType: BOTH),
+            new ProcessListEntity(processNum: Process.PLAY_SOUND, viewType: BOTH),
+            new ProcessListEntity(processNum: Process.EXIT, viewType: BOTH)
         };
 
         var index = 0;
@@ -113,7 +114,7 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
             }
             else
             {
-                this.CreateProcessDm(ProcessType.CHANGE_SCENE_TO_IMAGE, value);
+                this.CreateProcessDm(Process.CHANGE_IMAGE, value);
             }
             this.BackedProcess(-1);
         });
@@ -185,7 +186,7 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
         var process = this.processes[this.index];
         switch(process.GetProcessNum())
         {
-            case ProcessType.MOVE_SCENE:
+            case Process.MOVE:
                 var async = SceneManager.LoadSceneAsync("Scenes/Make/SceneListSelect", LoadSceneMode.Additive);
                 var asyncDisposable = async.AsObservable().Subscribe(_ => {
                     var objs = FindObjectsOfType<SceneListController>();
@@ -203,7 +204,7 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
                     }
                 });
                 break;
-            case ProcessType.SHOW_MESSAGE:
+            case Process.MESSAGE:
                 this.MessageInputField.text = string.Empty;
                 if (this.addType == "edit")
                 {
@@ -211,7 +212,7 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
                 }
                 this.MessageDialog.SetActive(true);
                 break;
-            case ProcessType.SET_FLAG:
+            case Process.FLAG:
                 if (addType == "edit")
                 {
                     // A flag value is stored as "id:t" or "id:f". For example, "12:t" means flag
@@ -222,7 +223,7 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
                 this.showFlagName();
                 this.FlagDialog.SetActive(true);
                 break;
-            case ProcessType.ADD_ITEM: case ProcessType.REMOVE_ITEM:
+            case Process.ADD_NUM: case Process.CLEAR_NUM:
                 var async2 = SceneManager.LoadSceneAsync("Scenes/Make/FlagList", LoadSceneMode.Additive);
                 var asyncDisposable2 = async2.AsObservable().Subscribe(_ => {
                     var objs = FindObjectsOfType<FlagListController>();
@@ -238,7 +239,7 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
                     }
                 });
                 break;
-            case ProcessType.ADD_ITEM_STATE: case ProcessType.REMOVE_ITEM_STATE:
+            case Process.GET_ITEM: case Process.DELETE_ITEM:
                 var async3 = SceneManager.LoadSceneAsync("Scenes/Make/ItemListSelect", LoadSceneMode.Additive);
                 var asyncDisposable3 = async3.AsObservable().Subscribe(_ => {
                     var objs = FindObjectsOfType<ItemListController>();
@@ -253,13 +254,13 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
                     }
                 });
                 break;
-            case ProcessType.CHANGE_SCENE_IMAGE: case ProcessType.CHANGE_SCENE_IMAGE_RESET:
+            case Process.SHOW_IMAGE: case Process.HIDE_IMAGE:
                 this.moveSceneImageSelect();
                 break;
-            case ProcessType.CHANGE_SCENE_TO_IMAGE:
+            case Process.CHANGE_IMAGE:
                 this.ChangeImageDialog.Open(this.addType == "edit" ? this.selectedProcess.GetValue() : string.Empty);
                 break;
-            case ProcessType.CHANGE_ITEM_STATE:
+            case Process.CHANGE_STATE:
                 var async6 = SceneManager.LoadSceneAsync("Scenes/Make/ItemStateList", LoadSceneMode.Additive);
                 var asyncDisposable6 = async6.AsObservable().Subscribe(_ => {
                     var obj = FindObjectOfType<ItemStateListController>();
@@ -275,14 +276,14 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
                     }
                 });
                 break;
-            case ProcessType.IF: case ProcessType.IF_ELSE:
+            case Process.IF_AND: case Process.IF_OR:
                 bool isInnerableFlag = false;
                 // For "inner" under an IF, a new IF is allowed only when that parent sits at level
                 // 0. This caps IF nesting at two levels. All other placements are always allowed.
                 if (this.selectedProcess != null && this.addType == "inner")
                 {
                     var selectedProcessType = this.selectedProcess.GetProcessType();
-                    if (selectedProcessType == ProcessType.IF || selectedProcessType == ProcessType.IF_ELSE)
+                    if (selectedProcessType == Process.IF_AND || selectedProcessType == Process.IF_OR)
                     {
                         if (this.selectedProcess.GetLevel() == 0)
                         {
@@ -302,7 +303,7 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
                         var sceneTransition = obj.GetComponent<IfListController>();
                         sceneTransition.SetGame(this.game);
                         sceneTransition.SetBackScreen(this);
-                        if (process.GetProcessNum() == ProcessType.IF)
+                        if (process.GetProcessNum() == Process.IF_AND)
                         {
                             // 0 selects the IF form and 1 the IF_ELSE form.
                             sceneTransition.SetType(0);
@@ -324,7 +325,7 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
                     this.ErrorDialog.Open();
                 }
                 break;
-            case ProcessType.PLAY_SOUND:
+            case Process.PLAY_SOUND:
                 var async7 = SceneManager.LoadSceneAsync("Scenes/Make/SoundSelect", LoadSceneMode.Additive);
                 var asyncDisposable7 = async7.AsObservable().Subscribe(_ => {
                     var objs = FindObjectsOfType<SoundSelectController>();
@@ -337,8 +338,8 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
                     }
                 });
                 break;
-            case ProcessType.END:
-                this.CreateProcessDm(ProcessType.END, string.Empty);
+            case Process.EXIT:
+                this.CreateProcessDm(Process.EXIT, string.Empty);
                 this.BackedProcess(-1);
                 break;
             default: break;
@@ -375,7 +376,7 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
             }
             else
             {
-                this.CreateProcessDm(ProcessType.SHOW_MESSAGE, this.MessageInputField.text);
+                this.CreateProcessDm(Process.MESSAGE, this.MessageInputField.text);
             }
             this.BackedProcess(-1);
         }
@@ -417,7 +418,7 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
         }
         else
         {
-            this.CreateProcessDm(ProcessType.SET_FLAG, ssss);
+            this.CreateProcessDm(Process.FLAG, ssss);
         }
         this.BackedProcess(-1);
     }
@@ -428,7 +429,7 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
         var process = this.processes[this.index];
         switch (process.GetProcessNum())
         {
-            case ProcessType.SET_FLAG:
+            case Process.FLAG:
                 if (id != -1)
                 {
                     this.currentFlag = FlagDm.GetFlag(id);
@@ -436,7 +437,7 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
                     return;
                 }
                 break;
-            case ProcessType.MOVE_SCENE:
+            case Process.MOVE:
 
                 // When moving to a scene, a MOVE_DOWN event is created in the target scene if it
                 // has none, pointing back to the current scene.
@@ -454,13 +455,13 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
                     this.CreateProcessDm(process.GetProcessNum(), id.ToString());
                 }
                 break;
-            case ProcessType.ADD_ITEM: case ProcessType.ADD_ITEM_STATE:
-            case ProcessType.REMOVE_ITEM: case ProcessType.REMOVE_ITEM_STATE:
-            case ProcessType.CHANGE_SCENE_IMAGE: case ProcessType.CHANGE_SCENE_IMAGE_RESET:
-            case ProcessType.CHANGE_ITEM_STATE:
+            case Process.ADD_NUM: case Process.GET_ITEM:
+            case Process.CLEAR_NUM: case Process.DELETE_ITEM:
+            case Process.SHOW_IMAGE: case Process.HIDE_IMAGE:
+            case Process.CHANGE_STATE:
                 // Backing out of the item-state list passes -1. That case returns without saving
                 // and leaves this scene loaded.
-                if (process.GetProcessNum() == ProcessType.CHANGE_ITEM_STATE && id == -1) {
+                if (process.GetProcessNum() == Process.CHANGE_STATE && id == -1) {
                     return;
                 }
                 if (this.addType == "edit")
@@ -472,7 +473,7 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
                     this.CreateProcessDm(process.GetProcessNum(), id.ToString());
                 }
                 break;
-            case ProcessType.IF: case ProcessType.IF_ELSE:
+            case Process.IF_AND: case Process.IF_OR:
                 // The IF condition comes back through Transfer.Str. An empty string means no
                 // condition was built, so nothing is saved.
                 if (Transfer.Str != string.Empty)
@@ -487,7 +488,7 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
                     }
                 }
                 break;
-            case ProcessType.PLAY_SOUND:
+            case Process.PLAY_SOUND:
                 if (this.addType == "edit")
                 {
                     this.UpdateProcessDm(this.selectedProcess, SoundList.GetShared().ids[id]);

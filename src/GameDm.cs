@@ -184,8 +184,8 @@ public class GameDm : BaseDm {
     }
 
     /// <summary>
-    /// Builds the export tree. Sound steps keep "x:imageId" in their value. Only the image named
-    /// after the colon is exported, and each image is exported once however many sounds use it.
+    /// Builds the export tree. Change-image steps keep "x:imageId" in their value. Only the image named
+    /// after the colon is exported, and each image is exported once however many steps use it.
     /// </summary>
     public RootDto CreateDto() {
         ProcessDto[] processes = ProcessDm.CreateProcessDtos(this.id);
@@ -194,7 +194,7 @@ public class GameDm : BaseDm {
         List<int> processedImageIds = new List<int>();
         List<ProcessDm> processesInGame = ProcessDm.GetProcessesInGame(this.id);
         foreach (ProcessDm process in processesInGame) {
-            if (process.GetProcessType() == ProcessType.PROCESS_TYPE_SOUND) {
+            if (process.GetProcessType() == Process.CHANGE_IMAGE) {
                 // Throws when a sound value has no colon or the part after it is not a number.
                 int imageId = int.Parse(process.GetValue().Split(':')[1]);
                 ImageDm imageDm = ImageDm.GetImage(imageId);
@@ -207,7 +207,7 @@ public class GameDm : BaseDm {
         }
 
         RootDto dto = new RootDto(
-            publicId : "",
+            gameId : "",
             gameName : this.name,
             startSceneId : this.startSceneId,
             endSceneId : this.endSceneId,
@@ -513,8 +513,8 @@ public class GameDm : BaseDm {
                 SceneImageDm sceneImageDm = new SceneImageDm(
                     id : -1,
                     sceneId : sceneDm.GetId(),
-                    posX : sceneImage.rect.x,
-                    posY : sceneImage.rect.y,
+                    x : sceneImage.rect.x,
+                    y : sceneImage.rect.y,
                     width : sceneImage.rect.width,
                     height : sceneImage.rect.height,
                     imageId : imageDm.GetId(),
@@ -686,19 +686,19 @@ public class GameDm : BaseDm {
             string newValue = string.Empty;
 
             switch (process.GetProcessType()) {
-            case ProcessType.PROCESS_TYPE_SCENE: {
+            case Process.MOVE: {
                 int sceneId = sceneDic[int.Parse(process.GetValue())];
                 newValue = sceneId.ToString();
                 break;
             }
-            case ProcessType.PROCESS_TYPE_SET_FLAG: {
+            case Process.FLAG: {
                 string[] items = process.GetValue().Split(':');
                 int flagId = flagDic[int.Parse(items[0])];
                 newValue =  flagId.ToString() + ":" + items[1];
                 break;
             }
-            case ProcessType.PROCESS_TYPE_IF:
-            case ProcessType.PROCESS_TYPE_AND_IF: {
+            case Process.IF_AND:
+            case Process.IF_OR: {
                 List<string> conditionList = new List<string>();
                 // Conditions are separated by spaces and each one has the form "type:arg". For
                 // example, with flagDic {3:17}, a flag condition "…:3=1" becomes "…:17=1". Unknown
@@ -728,44 +728,44 @@ public class GameDm : BaseDm {
                 newValue = string.Join(" ", conditionList.ToArray());
                 break;   
             }
-            case ProcessType.PROCESS_TYPE_ADD_ITEM: {
+            case Process.GET_ITEM: {
                 int itemId = itemDic[int.Parse(process.GetValue())];
                 newValue = itemId.ToString();
                 break;
             }
-            case ProcessType.PROCESS_TYPE_CHANGE_ITEM_STATE: {
+            case Process.CHANGE_STATE: {
                 int itemStateId = itemStateDic[int.Parse(process.GetValue())];
                 newValue = itemStateId.ToString();
                 break;
             }
-            case ProcessType.PROCESS_TYPE_MOVE_IMAGE_OUT: {
+            case Process.HIDE_IMAGE: {
                 int sceneImageId = sceneImageDic[int.Parse(process.GetValue())];
                 newValue = sceneImageId.ToString();
                 break;
             }
-            case ProcessType.PROCESS_TYPE_VISIBLE_SCENE_IMAGE : {
+            case Process.SHOW_IMAGE : {
                 int sceneImageId = sceneImageDic[int.Parse(process.GetValue())];
                 newValue = sceneImageId.ToString();
                 break;
             }
-            case ProcessType.PROCESS_TYPE_INPUT_FLAG: {
+            case Process.ADD_NUM: {
                 int flagId = flagDic[int.Parse(process.GetValue())];
                 newValue = flagId.ToString();
                 break;
             }
-            case ProcessType.PROCESS_TYPE_INPUT_NUM: {
+            case Process.CLEAR_NUM: {
                 int flagId = flagDic[int.Parse(process.GetValue())];
                 newValue = flagId.ToString();
                 break;
             }
-            case ProcessType.PROCESS_TYPE_INPUT_ITEM: {
+            case Process.DELETE_ITEM: {
                 int itemId = itemDic[int.Parse(process.GetValue())];
                 newValue = itemId.ToString();
                 break;
             }
-            case ProcessType.PROCESS_TYPE_SOUND: {
+            case Process.CHANGE_IMAGE: {
                 string[] items = process.GetValue().Split(':');
-                // The sound value has the form "sceneImageId:imageId", and each half is mapped
+                // The change-image value has the form "sceneImageId:imageId", and each half is mapped
                 // through its own dictionary.
                 newValue = sceneImageDic[int.Parse(items[0])].ToString() + ":" + imageDic[int.Parse(items[1])].ToString();
                 break;

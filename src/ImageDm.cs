@@ -218,8 +218,8 @@ public class ImageDm : BaseDm {
 
         List<ProcessDm> sounds = ProcessDm.GetProcessesInGame(this.gameId);
         foreach (ProcessDm sound in sounds) {
-            if (sound.GetProcessType() == ProcessType.PROCESS_TYPE_SOUND) {
-                // The image id of a sound step comes after the colon. A malformed value throws
+            if (sound.GetProcessType() == Process.CHANGE_IMAGE) {
+                // The image id of a change-image step comes after the colon. A malformed value throws
                 // here.
                 int imageId = int.Parse(sound.GetValue().Split(':')[1]);
                 if (imageId == this.id) return false;

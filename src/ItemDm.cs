@@ -314,7 +314,7 @@ public class ItemDm : BaseDm
     {
         List<ProcessDm> processes = ProcessDm.GetProcessesInGame (gameId);
         foreach (ProcessDm process in processes) {
-            if (process.GetProcessType () == Process.OPERATE_ITEM) {
+            if (process.GetProcessType () == Process.GET_ITEM) {
                 if (int.Parse (process.GetValue ()) == id) {
                     return false;
                 }	

@@ -126,7 +126,7 @@ public class ItemEditController : BaseController, IBackScreen
             var imageListController = GameObject.FindObjectOfType<ImageListController>();
             imageListController.SetGame(game);
             imageListController.SetBackScreen(this);
-            imageListController.SetImageType((int)ImageType.ITEM);
+            imageListController.SetImageType(ImageDm.TYPE_ITEM);
 
             mode = "itemimage";
         });

@@ -276,7 +276,7 @@ public class ItemStateDm : BaseDm
         List<ProcessDm> processes = ProcessDm.GetProcessesInGame (gameId);
         foreach (ProcessDm process in processes) {
             int type = process.GetProcessType ();	
-            if (type == Process.PICT_ITEM_STATE) {
+            if (type == Process.CHANGE_STATE) {
                 if (int.Parse (process.GetValue ()) == id) {
                     return false;
                 }	

@@ -144,27 +144,27 @@ public class ProcessDm : BaseDm
     {
         string processValueLabel = string.Empty;
         switch (type) {
-            case Process.SCENE:
+            case Process.MOVE:
                 processValueLabel = SceneDm.GetScene (int.Parse (value)).GetName ();
                 break;
             // Value is "flagId:t" or "flagId:other"; only "t" shows ON, e.g. "7:t" gives
             // "name->ON".
-            case Process.FLAG_ON_OFF:
+            case Process.FLAG:
                 string[] splitted = value.Split (new char[]{':'});
                 FlagDm flag = FlagDm.GetFlag (int.Parse (splitted [0]));
                 string flagValue_s = splitted [1] == "t" ? "ON" : "OFF";
                 processValueLabel = flag.GetName () + "->" + flagValue_s;
                 break;
-            case Process.OPERATE_FLAG:
+            case Process.ADD_NUM:
                 processValueLabel = FlagDm.GetFlag (int.Parse (value)).GetName ();
                 break;
-            case Process.SHOW_COUNTER:
+            case Process.CLEAR_NUM:
                 processValueLabel = FlagDm.GetFlag (int.Parse (value)).GetName ();
                 break;
             // Value is a scene image id; when that record has no image (-1) the label stays the
             // "not set" text.
-            case Process.PICT_SCENE:
-            case Process.SOUND_SCENE:
+            case Process.SHOW_IMAGE:
+            case Process.HIDE_IMAGE:
                 processValueLabel = "画像未設定";
                 int imageId = SceneImageDm.GetSceneImage (int.Parse (value)).GetImageId ();
                 if (imageId != -1) {
@@ -173,7 +173,7 @@ public class ProcessDm : BaseDm
                 break;
             // Value is "sceneImageId:imageId". A before-image that is not found reads as
             // "nothing", but the after-image must exist.
-            case Process.UPDATE_PICT_SCENE:
+            case Process.CHANGE_IMAGE:
                 string beforeType = string.Empty;
                 string[] updateSceneUtil = value.Split (new char[]{':'});
                 SceneImageDm beforeSceneImage = SceneImageDm.GetSceneImage (int.Parse (updateSceneUtil [0]));
@@ -188,23 +188,23 @@ public class ProcessDm : BaseDm
                 break;
             // Value is a space-separated list of conditions, joined with AND or OR according to
             // the type.
-            case Process.ITEMSTATE_CONDITIONS:	// 条件分岐
-            case Process.ITEMSTATE_CONDITIONS_OR:
+            case Process.IF_AND:	// 条件分岐
+            case Process.IF_OR:
                 List<string> conditionLabels = new List<string> ();
                 string[] conditions = value.Split (new char[]{ ' ' });
                 foreach (string condition in conditions) {
                     conditionLabels.Add (Cond.CreateLabel (condition).GetLabel ());
                 }
                 processValueLabel = string.Join (
-                                        (type == Process.ITEMSTATE_CONDITIONS ? " AND " : " OR "),
+                                        (type == Process.IF_AND ? " AND " : " OR "),
                         		        conditionLabels.ToArray ()
                                     );
                 break;
-            case Process.OPERATE_ITEM:
-            case Process.SHOW_ITEM:
+            case Process.GET_ITEM:
+            case Process.DELETE_ITEM:
                 processValueLabel = ItemDm.GetItem (int.Parse (value)).GetName ();
                 break;
-            case Process.PICT_ITEM_STATE:
+            case Process.CHANGE_STATE:
                 processValueLabel = ItemStateDm.GetItemState (int.Parse (value)).GetName ();
                 break;
             case Process.PLAY_SOUND:

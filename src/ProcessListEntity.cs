@@ -14,11 +14,11 @@ public class ProcessListEntity
     /// processNum must be a key of Process.Labels. The dictionary indexer throws
     /// KeyNotFoundException for any other number.
     /// </summary>
-    public ProcessListEntity(int processNum = -1, int type = -1)
+    public ProcessListEntity(int processNum = -1, int viewType = -1)
     {
         this.processNum = processNum;
         this.label = Process.Labels[processNum];
-        this.type = type;
+        this.type = viewType;
     }
 
     public int GetProcessNum()

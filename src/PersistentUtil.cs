@@ -32,10 +32,11 @@ public class PersistentUtil
 
   public static void SetBaseUrl(String value)
   {
+    PlayerPrefs.SetString("baseUrlProd", value);
   }
   
   public static string GetBaseUrl()
   {
-    return "https://app-host.example/";
+    return PlayerPrefs.GetString("baseUrlProd", "https://app-host.example/");
   }
 }

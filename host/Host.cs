@@ -84,6 +84,10 @@ public class Host
                 play.ItemImages[i] = Child(c, "ItemImage" + i);
                 play.ItemImages[i].AddComponent<Button>().onClick.AddListener(() => play.OnClickItem(index));
             }
+            // The large item view lies on its black back, the post and like buttons in the clear area.
+            play.ItemLargeImage.transform.SetParent(play.BlackBackImage.transform, false);
+            play.TweetButton.transform.SetParent(play.ClearArea.transform, false);
+            play.LikeButton.transform.SetParent(play.ClearArea.transform, false);
         });
         Engine.RegisterScene("Scenes/Make/GameList", typeof(MakeGameListController), Setup);
         Engine.RegisterScene("Scenes/Make/Menu", typeof(MenuController), Setup);

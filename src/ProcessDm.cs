@@ -558,7 +558,7 @@ public class ProcessDm : BaseDm
     }
 
     /// <summary>
-    /// Removes this action and its direct children only; grandchildren stay in the table.
+    /// Removes this action, its children and their children (IFs nest two levels at most).
     /// </summary>
     public void Delete ()
     {
@@ -566,6 +566,7 @@ public class ProcessDm : BaseDm
         string query = "delete from processes where id = :id or parent_process_id = :id";
         Dictionary<string, object> parameters = new Dictionary<string, object> ();
         parameters [":id"] = id;
+        sqlDB.ExecuteNonQueryExt ("delete from processes where parent_process_id in (select id from processes where parent_process_id = :id)", parameters);
         sqlDB.ExecuteNonQueryExt (query, parameters);
         finishWrite();
     }

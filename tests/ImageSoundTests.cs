@@ -6,8 +6,6 @@ public class ImageSoundTests
 {
     const string InUse = "既に使用されているため、削除できません。";
 
-    static string Rows(Session s, string sql) => string.Join(",", s.Query(sql).Rows.Select(r => string.Join("|", r.Values)));
-
     static string File(Session s, string path) => Path.Combine(s.Data, "prodimages", path);
 
     [Fact]
@@ -32,7 +30,7 @@ public class ImageSoundTests
         Assert.Contains("MessageText \"" + InUse + "\"", s.Run("DeleteDialog.OnClickOk"));
         s.Run("ErrorDialog.OnClickOk", "hold ScrollViewContent/1", "DeleteDialog.OnClickOk");
         Assert.DoesNotContain("image2", s.Screen);
-        Assert.Equal("image1", Rows(s, "select name from images where game_id = 3 and type < 3"));
+        Assert.Equal("image1", s.Rows("select name from images where game_id = 3 and type < 3"));
         Assert.False(System.IO.File.Exists(File(s, (string)ids[1]["path"])));
     }
 
@@ -59,7 +57,7 @@ public class ImageSoundTests
         Assert.Contains("CameraRollImage sprite 579x579", s.Screen);
         s.Run("OnClickImageDialogCancel");
         Assert.DoesNotContain("ImageDialog", s.Screen);
-        Assert.Equal("1", Rows(s, "select count(*) from images where game_id = 3 and type < 3"));
+        Assert.Equal("1", s.Rows("select count(*) from images where game_id = 3 and type < 3"));
     }
 
     [Fact]
@@ -109,7 +107,7 @@ public class ImageSoundTests
         s.Run("set PlayToggle off", "tap ScrollViewContent/2");
         Assert.DoesNotContain("[Scenes/Make/SoundSelect]", s.Screen);
         Assert.Contains("Text \"効果音再生:鍵を落とす\"", s.Screen);
-        Assert.Equal("14|keyDrop1", Rows(s, "select type, value from processes where game_id = 3"));
+        Assert.Equal("14|keyDrop1", s.Rows("select type, value from processes where game_id = 3"));
     }
 
     [Fact]
@@ -131,7 +129,7 @@ public class ImageSoundTests
         FlagItemTests.AddStep(s, 9, "set ChangeImageDialog/SceneImageDropdown 1", "set ChangeImageDialog/ImageDropdown 1", "ChangeImageDialog.OnClickOk");
         var si = s.Query("select id from scene_images where scene_id in (select id from scenes where game_id = 3) order by id").Rows.Select(r => r["id"]).ToList();
         var image3 = s.Query("select id from images where game_id = 3 and name = 'image3'").Rows[0]["id"];
-        Assert.Equal($"9|{si[0]},13|{si[1]}:{image3}", Rows(s, "select type, value from processes where game_id = 3 and type > 1 order by id"));
+        Assert.Equal($"9|{si[0]},13|{si[1]}:{image3}", s.Rows("select type, value from processes where game_id = 3 and type > 1 order by id"));
         s.Run("OnClickScene", "tap ScrollViewContent/0", "OnClickChangeTapModeButton 1", "hold ImageArea/0", "OnClickDeleteSceneImageButton", "DeleteDialog.OnClickOk");
         Assert.Contains("MessageText \"イベントで使用されているため、削除できません。\"", s.Screen);
         s.Run("OnClickBackButton", "OnClickBackButton", "OnClickImage");
@@ -140,6 +138,6 @@ public class ImageSoundTests
             s.Run("ErrorDialog.OnClickOk");
         }
         s.Run("hold ScrollViewContent/1", "DeleteDialog.OnClickOk");
-        Assert.Equal("image1,image2,image3,image4", Rows(s, "select name from images where game_id = 3 and type < 3 order by id"));
+        Assert.Equal("image1,image2,image3,image4", s.Rows("select name from images where game_id = 3 and type < 3 order by id"));
     }
 }

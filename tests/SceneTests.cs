@@ -10,7 +10,6 @@ public class SceneTests
 {
     static readonly string Room = Path.Combine(AppContext.BaseDirectory, "StreamingAssets/Android/sample1/room.png");
 
-    static string Q(Session s, string sql) => string.Join(";", s.Query(sql).Rows.Select(r => string.Join("|", r.Values)));
     static string Top(Session s) => Regex.Matches(s.Screen, @"^\[(.*)\]$", RegexOptions.Multiline).Last().Groups[1].Value;
     static double[] Rect(Session s, string table, string where) =>
         s.Query($"select x, y, width, height from {table} where {where}").Rows[0].Values.Select(Convert.ToDouble).ToArray();
@@ -46,16 +45,16 @@ public class SceneTests
         s.Run("OnClickBackButton", "tap ScrollViewContent/1");
         Assert.Equal("Scenes/Make/SceneEdit", Top(s));
         s.Run("OnClickBackButton", "hold ScrollViewContent/1", "OnClickMenuStartScene", "hold ScrollViewContent/1", "OnClickMenuEndScene");
-        string scene2 = Q(s, "select id from scenes where name = 'scene2' and game_id = (select id from games where name = 'G17')");
-        Assert.Equal(scene2 + "|" + scene2, Q(s, "select start_scene_id, end_scene_id from games where name = 'G17'"));
+        string scene2 = s.Rows("select id from scenes where name = 'scene2' and game_id = (select id from games where name = 'G17')");
+        Assert.Equal(scene2 + "|" + scene2, s.Rows("select start_scene_id, end_scene_id from games where name = 'G17'"));
         Assert.Contains("終了シーンを解除", s.Run("hold ScrollViewContent/1"));
         s.Run("OnClickMenuEndScene");
-        Assert.Equal("-1", Q(s, "select end_scene_id from games where name = 'G17'"));
+        Assert.Equal("-1", s.Rows("select end_scene_id from games where name = 'G17'"));
 
         s.Run("hold ScrollViewContent/1", "OnClickMenuDelete", "SceneDeleteDialog.OnClickOk");
         Assert.Contains("開始シーンになっているため削除できません。", s.Screen);
         s.Run("ErrorDialog.OnClickOk", "hold ScrollViewContent/0", "OnClickMenuDelete", "SceneDeleteDialog.OnClickOk");
-        Assert.Equal("scene2", Q(s, "select name from scenes where game_id = (select id from games where name = 'G17')"));
+        Assert.Equal("scene2", s.Rows("select name from scenes where game_id = (select id from games where name = 'G17')"));
         Assert.DoesNotContain("\"scene1\"", s.Screen);
     }
 
@@ -69,8 +68,8 @@ public class SceneTests
         OpenScene1(s, "G18");
         SetBackground(s);
         Assert.Matches("BackgroundImage sprite \\d+x\\d+", s.Screen);
-        Assert.Equal(Q(s, "select id from images where name = 'image1' and game_id = 3"),
-            Q(s, "select background_image_id from scenes where game_id = 3"));
+        Assert.Equal(s.Rows("select id from images where name = 'image1' and game_id = 3"),
+            s.Rows("select background_image_id from scenes where game_id = 3"));
     }
 
     [Fact]
@@ -83,7 +82,7 @@ public class SceneTests
         s.Run("OnClickBackButton", "mouse 560 980", "OnClickBackground");
         Assert.Equal("Scenes/Make/SceneEdit", Top(s));
         const string areas = "scene_id = (select id from scenes where game_id = 3) and type = 0";
-        Assert.Equal("1", Q(s, "select count(*) from events where " + areas));
+        Assert.Equal("1", s.Rows("select count(*) from events where " + areas));
         Near(new[] { -0.05, -0.028125, 0.1, 0.05625 }, Rect(s, "events", areas));
 
         s.Run("mouse 100 100", "OnClickBackground", "OnClickBackButton");
@@ -94,7 +93,7 @@ public class SceneTests
         Near(new[] { 0, 0.05, 0.2, 0.1 }, Rect(s, "events", areas + " order by id limit 1"));
 
         s.Run("hold EventArea/1", "DeleteDialog.OnClickOk");
-        Assert.Equal("1", Q(s, "select count(*) from events where " + areas));
+        Assert.Equal("1", s.Rows("select count(*) from events where " + areas));
         Assert.Single(Regex.Matches(s.Screen, "EventImagePrefab"));
     }
 
@@ -110,27 +109,27 @@ public class SceneTests
         const string si = "scene_id = (select id from scenes where game_id = 3)";
         double w = 45.0 / bg, h = 45.0 / (bg * 16.0 / 9.0);
         Near(new[] { -w / 2, -h / 2, w, h }, Rect(s, "scene_images", si));
-        Assert.Equal("0", Q(s, "select name from images where id = (select image_id from scene_images where " + si + ")"));
+        Assert.Equal("0", s.Rows("select name from images where id = (select image_id from scene_images where " + si + ")"));
 
         s.Run("tap ImageArea/0", "set TypeDropdown 1", "tap ScrollViewContent/1");
-        Assert.Equal("1", Q(s, "select name from images where id = (select image_id from scene_images where " + si + ")"));
+        Assert.Equal("1", s.Rows("select name from images where id = (select image_id from scene_images where " + si + ")"));
         Drag(s, "ImageArea/0", "SaveSceneImage");
         Near(new[] { 0, 0.05, 0.2, 0.1 }, Rect(s, "scene_images", si));
 
         Assert.Contains("（表示）", s.Run("hold ImageArea/0"));
         Assert.Contains("（非表示）", s.Run("OnClickChangeVisibleSceneImageButton"));
-        Assert.Equal("0", Q(s, "select visible from scene_images where " + si));
+        Assert.Equal("0", s.Rows("select visible from scene_images where " + si));
 
         // tapping the same mode cycles edit, move, scale; a tap outside edit adds nothing
         Assert.Contains("\"画像:移動\"", s.Run("OnClickCancelMenuSceneImage", "OnClickChangeTapModeButton 1"));
         s.Run("mouse 100 100", "OnClickBackground");
-        Assert.Equal("1", Q(s, "select count(*) from scene_images where " + si));
+        Assert.Equal("1", s.Rows("select count(*) from scene_images where " + si));
         Assert.Contains("\"画像:拡大縮小\"", s.Run("OnClickChangeTapModeButton 1"));
         Assert.Contains("\"画像:追加編集\"", s.Run("OnClickChangeTapModeButton 1"));
         Assert.Contains("\"イベント:追加編集\"", s.Run("OnClickChangeTapModeButton 0"));
 
         s.Run("OnClickChangeTapModeButton 1", "hold ImageArea/0", "OnClickDeleteSceneImageButton", "DeleteDialog.OnClickOk");
-        Assert.Equal("0", Q(s, "select count(*) from scene_images where " + si));
+        Assert.Equal("0", s.Rows("select count(*) from scene_images where " + si));
     }
 
     [Fact]
@@ -152,7 +151,7 @@ public class SceneTests
         s.Run("OkDialog.OnClickOk", "OnClickSetStartEventButton", "hold ScrollViewContent/0", "DeleteDialog.OnClickOk", "OnClickBackButton",
             "hold ImageArea/0", "OnClickDeleteSceneImageButton", "DeleteDialog.OnClickOk");
         Assert.DoesNotContain("OkDialog", s.Screen);
-        Assert.Equal("0", Q(s, "select count(*) from scene_images where scene_id = (select id from scenes where game_id = 3)"));
+        Assert.Equal("0", s.Rows("select count(*) from scene_images where scene_id = (select id from scenes where game_id = 3)"));
     }
 
     [Fact]
@@ -164,8 +163,8 @@ public class SceneTests
         Assert.Contains("同じシーンには移動できません。", s.Screen);
         s.Run("ErrorDialog.OnClickOk", "tap ScrollViewContent/1");
         Assert.Contains("LeftButton\n", s.Screen);
-        string s1 = Q(s, "select id from scenes where game_id = 3 and name = 'scene1'"), s2 = Q(s, "select id from scenes where game_id = 3 and name = 'scene2'");
-        string Move(string from, int type) => Q(s, $"select p.value from events e, processes p where p.event_id = e.id and e.scene_id = {from} and e.type = {type}");
+        string s1 = s.Rows("select id from scenes where game_id = 3 and name = 'scene1'"), s2 = s.Rows("select id from scenes where game_id = 3 and name = 'scene2'");
+        string Move(string from, int type) => s.Rows($"select p.value from events e, processes p where p.event_id = e.id and e.scene_id = {from} and e.type = {type}");
         Assert.Equal(s2, Move(s1, 3));
         Assert.Equal(s1, Move(s2, 2));
 
@@ -185,6 +184,6 @@ public class SceneTests
         OpenScene1(s, "G22");
         s.Run("OnClickSetStartEventButton", "OnClickAddEvent normal", "tap ScrollViewContent/1", "set MessageInputField hello", "OnClickMessageDialogOk");
         Assert.Contains("\"メッセージ表示:hello\"", s.Screen);
-        Assert.Equal("1|hello", Q(s, "select e.type, p.value from processes p, events e where e.id = p.event_id and p.game_id = 3"));
+        Assert.Equal("1|hello", s.Rows("select e.type, p.value from processes p, events e where e.id = p.event_id and p.game_id = 3"));
     }
 }

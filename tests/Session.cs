@@ -34,6 +34,9 @@ public sealed class Session : IDisposable
     /// <summary>Rows of the session's database.</summary>
     public DataTable Query(string sql) => new SqliteDatabase("escape_game_maker_prod.db").ExecuteQuery(sql);
 
+    /// <summary>The rows of a query as text: values joined by '|', rows by the separator.</summary>
+    public string Rows(string sql, string separator = ",") => string.Join(separator, Query(sql).Rows.Select(r => string.Join("|", r.Values)));
+
     /// <summary>Title → Make (imports the samples) → a new game of that name, whose menu opens.</summary>
     public string MakeGame(string name) => Run("OnClickMakeButton", "OnClickCreateScene",
         "set GameCreateDialog/InputField " + name, "GameCreateDialog.OnClickOk");

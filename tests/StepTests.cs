@@ -5,8 +5,6 @@ using Xunit;
 /// <summary>J23–J25: an event's steps (EventEdit, EventSelect, IfList with IfDialog and ChangeImageDialog).</summary>
 public class StepTests
 {
-    static string Q(Session s, string sql) => string.Join(";", s.Query(sql).Rows.Select(r => string.Join("|", r.Values)));
-
     /// <summary>The texts of the newest scene, top to bottom.</summary>
     static string[] Texts(Session s) => Regex.Matches(s.Screen.Substring(s.Screen.LastIndexOf("\n[")), "Text \"(.*)\"")
         .Select(m => m.Groups[1].Value).ToArray();
@@ -60,7 +58,7 @@ public class StepTests
         // deleting the outer IF takes its steps and the inner IF's steps with it
         s.Run("hold ScrollViewContent/2", "DeleteDialog.OnClickOk");
         Assert.Equal(new[] { "メッセージ表示:zz", "メッセージ表示:a" }, Texts(s));
-        Assert.Equal("zz|0;a|1", Q(s, "select value, number from processes where game_id = 3 order by number"));
+        Assert.Equal("zz|0;a|1", s.Rows("select value, number from processes where game_id = 3 order by number", ";"));
     }
 
     [Fact]
@@ -90,7 +88,7 @@ public class StepTests
             "アイテム削除:item1", "画像表示:画像未設定", "画像非表示:画像未設定", "画像変更:nothing->0", "IF分岐(AND):FがONなら",
             "IF分岐(OR):item1を持っていたら", "効果音再生:ドアを開ける", "処理終了:" }, Texts(s));
         // moving to scene2 gives scene2 a way back down
-        Assert.Equal("1", Q(s, "select count(*) from events e, scenes c where e.scene_id = c.id and c.name = 'scene2' and c.game_id = 3 and e.type = 4"));
+        Assert.Equal("1", s.Rows("select count(*) from events e, scenes c where e.scene_id = c.id and c.name = 'scene2' and c.game_id = 3 and e.type = 4"));
 
         s.Run("tap ScrollViewContent/2", "OnClickEditButton");
         Assert.Contains("FlagText \"フラグ:F\"", s.Screen);
@@ -113,14 +111,14 @@ public class StepTests
         Add(s, "normal", 1, "OnClickMessageDialogOk");
         Assert.Contains("1 MessageDialog", s.Screen);
         s.Run("set MessageInputField " + new string('あ', 300), "OnClickMessageDialogOk");
-        Assert.Equal("256", Q(s, "select length(value) from processes where game_id = 3"));
+        Assert.Equal("256", s.Rows("select length(value) from processes where game_id = 3"));
 
         IfOnFlag(s, "normal", 10, 0);
         s.Run("tap ScrollViewContent/1");
         IfOnFlag(s, "inner", 10, 0);
         s.Run("tap ScrollViewContent/2", "OnClickAddEvent inner", "tap ScrollViewContent/10");
         Assert.Contains("IFの階層が深すぎます。", s.Screen);
-        Assert.Equal("3", Q(s, "select count(*) from processes where game_id = 3"));
+        Assert.Equal("3", s.Rows("select count(*) from processes where game_id = 3"));
     }
 
     [Fact]
@@ -140,7 +138,7 @@ public class StepTests
         Assert.Contains("SubjectText \"アイテム:item1\"", s.Screen);
         s.Run("set EditDialog/Dropdown3 1", "EditDialog.OnClickOkButton", "hold ScrollViewContent/1", "DeleteDialog.OnClickOk", "OnClickBackButton");
         Assert.Equal(new[] { "IF分岐(AND):FがOFFなら AND item1を持っていたら" }, Texts(s));
-        string f = Q(s, "select id from flags where name = 'F' and game_id = 3"), i = Q(s, "select id from items where game_id = 3");
-        Assert.Equal($"flag:{f}=f has_item:{i}", Q(s, "select value from processes where game_id = 3"));
+        string f = s.Rows("select id from flags where name = 'F' and game_id = 3"), i = s.Rows("select id from items where game_id = 3");
+        Assert.Equal($"flag:{f}=f has_item:{i}", s.Rows("select value from processes where game_id = 3"));
     }
 }

@@ -219,6 +219,7 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
                     // 12 is set to true.
                     var word = this.selectedProcess.GetValue().Split(':');
                     this.currentFlag = FlagDm.GetFlag(System.Int32.Parse(word[0]));
+                    this.ActionDropdown.value = word[1] == "t" ? 0 : 1;
                 }
                 this.showFlagName();
                 this.FlagDialog.SetActive(true);

@@ -64,6 +64,7 @@ public class ImageUtil
 		FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
 		BinaryReader bin = new BinaryReader(stream);
 		byte[] bytes = bin.ReadBytes((int)bin.BaseStream.Length);
+		bin.Close();
 
 
 		// The 1x1 size is a placeholder, since LoadImage resizes the texture to the decoded image.
@@ -80,6 +81,7 @@ public class ImageUtil
 		FileStream stream = new FileStream(path, FileMode.Open, FileAccess.Read);
 		BinaryReader bin = new BinaryReader(stream);
 		byte[] bytes = bin.ReadBytes((int)bin.BaseStream.Length);
+		bin.Close();
 
 
 		var img = new Texture2D(1, 1);
@@ -97,6 +99,7 @@ public class ImageUtil
 		FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
 		BinaryReader bin = new BinaryReader(stream);
 		byte[] bytes = bin.ReadBytes((int)bin.BaseStream.Length);
+		bin.Close();
 		
 		return bytes;
 	}

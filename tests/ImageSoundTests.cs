@@ -57,6 +57,9 @@ public class ImageSoundTests
         Assert.Contains("CameraRollImage sprite 579x579", s.Screen);
         s.Run("OnClickImageDialogCancel");
         Assert.DoesNotContain("ImageDialog", s.Screen);
+        // キャンセル後に選び直しても一時ファイルは開いたままではない
+        Assert.Contains("CameraRollImage sprite 579x579", s.Run("pick " + pic, "OnClickCameraRollButton"));
+        s.Run("OnClickImageDialogCancel");
         Assert.Equal("1", s.Rows("select count(*) from images where game_id = 3 and type < 3"));
     }
 

@@ -92,7 +92,9 @@ public class StepTests
 
         s.Run("tap ScrollViewContent/2", "OnClickEditButton");
         Assert.Contains("FlagText \"フラグ:F\"", s.Screen);
-        s.Run("set ActionDropdown 0", "OnClickFlagDialogOk");
+        s.Run("OnClickFlagDialogOk");
+        Assert.Equal("フラグ操作:F->OFF", Texts(s)[2]);
+        s.Run("tap ScrollViewContent/2", "OnClickEditButton", "set ActionDropdown 0", "OnClickFlagDialogOk");
         Assert.Equal("フラグ操作:F->ON", Texts(s)[2]);
 
         // an item state's event offers the state change and no scene steps

@@ -119,7 +119,10 @@ public class Host
         });
         Engine.RegisterScene("Scenes/Make/ItemList", typeof(ItemListController), Setup);
         Engine.RegisterScene("Scenes/Make/ItemListSelect", typeof(ItemListController), Setup);
-        Engine.RegisterScene("Scenes/Make/ItemEdit", typeof(ItemEditController), Setup);
+        Engine.RegisterScene("Scenes/Make/ItemEdit", typeof(ItemEditController), c => {
+            Setup(c);
+            Size(((ItemEditController)c).ItemImage, 540, 540);
+        });
         Engine.RegisterScene("Scenes/Make/ItemStateList", typeof(ItemStateListController), Setup);
         Engine.RegisterScene("Scenes/Make/ImageList", typeof(ImageListController), c => {
             Setup(c);

@@ -104,6 +104,7 @@ public class FlagItemTests
         Assert.Equal(s.Rows("select id from images where game_id = 3 and type = 2"), s.Rows("select image_id from item_states where game_id = 3"));
         s.Run("OnClickBackground");
         Assert.Contains("[Scenes/Make/EventEdit]", s.Screen);
+        Assert.Equal("0.5|0.28125", s.Rows("select width, height from events where item_state_id in (select id from item_states where game_id = 3)"));
         s.Run("OnClickBackButton", "tap EventArea/0");
         Assert.Contains("[Scenes/Make/EventEdit]", s.Screen);
         Assert.Equal("1", s.Rows("select count(*) from events where item_state_id in (select id from item_states where game_id = 3)"));

@@ -146,6 +146,17 @@ public class PlayTests
         Assert.Contains("ImagePrefab(Clone) sprite 36x60", Play(s.Screen));
         Assert.DoesNotContain("ItemImage0", Play(s.Screen));
         Assert.Contains("MessageText \"脱出成功！\"", s.Run("OnClickBackground"));
+
+        // An area made in the item editor: the start event gives the item, a tap on the opened item shows its message.
+        using var own = new Session();
+        own.MakeGame("G42");
+        own.Run("OnClickImage", "OnClickCreateImage", "OnClickShootButton", "set TypeDropdown 2", "OnClickCreateImage", "OnClickShootButton", "OnClickBack",
+            "OnClickItem", "OnClickCreateItem", "OnClickSetItemImageButton", "tap ScrollViewContent/0", "OnClickBackground", "OnClickAddEvent normal",
+            "tap ScrollViewContent/1", "set MessageInputField opened", "OnClickMessageDialogOk", "OnClickBackButton", "OnClickBackButton", "OnClickBackButton",
+            "OnClickScene", "tap ScrollViewContent/0", "OnClickSetBackgroundButton", "tap ScrollViewContent/0", "OnClickSetStartEventButton",
+            "OnClickAddEvent normal", "tap ScrollViewContent/5", "tap ScrollViewContent/0", "OnClickBackButton", "OnClickBackButton", "OnClickBackButton",
+            "OnClickTestPlay", "tap ItemImages/0", "tap ItemImages/0", "mouse 540 960", "OnClickLargeImage");
+        Assert.Contains("MessageText \"opened\"", Play(own.Screen));
     }
 
     [Fact]

@@ -102,6 +102,7 @@ public class Host
                 button.AddComponent<LongPressButton>().onClick.AddListener(() => edit.OnClickMoveButton(tag));
                 return button;
             }).ToArray();
+            edit.Panel.AddComponent<SceneEditDragPanel>();
         });
         Engine.RegisterScene("Scenes/Make/EventEdit", typeof(EventEditController), Setup);
         Engine.RegisterScene("Scenes/Make/EventSelect", typeof(EventSelectController), c => {
@@ -192,6 +193,11 @@ public class Host
                     break;
                 case "tap": Press(Find(rest), false); break;
                 case "hold": Press(Find(rest), true); break;
+                case "drag":
+                    var drag = Tokens(rest);
+                    if (drag.Count != 5) throw new CommandException("usage: drag path x1 y1 x2 y2");
+                    Drag(Find(drag[0]), new Vector2(Number(drag[1]), Number(drag[2])), new Vector2(Number(drag[3]), Number(drag[4])));
+                    break;
                 case "set":
                     int cut = rest.IndexOf(' ');
                     if (cut < 0) throw new CommandException("usage: set path value");
@@ -262,6 +268,22 @@ public class Host
             click?.OnPointerClick(data);
             if (toggle != null && toggle.interactable) toggle.isOn = !toggle.isOn;
         });
+    }
+
+    /// <summary>A drag as the event system gives it: pressed at from, moved to to, released; begin, drag and end to the nearest handlers.</summary>
+    void Drag(GameObject go, Vector2 from, Vector2 to)
+    {
+        if (!go.activeInHierarchy) throw new CommandException(go.name + " is not shown");
+        var begin = Handler<IBeginDragHandler>(go);
+        var drag = Handler<IDragHandler>(go);
+        var end = Handler<IEndDragHandler>(go);
+        if (begin == null && drag == null && end == null) throw new CommandException("nothing to drag at " + go.name);
+        var data = new PointerEventData(EventSystem.current) { position = from };
+        if (begin != null) Engine.RunOnLoop(() => begin.OnBeginDrag(data));
+        data.position = to;
+        data.delta = to - from;
+        if (drag != null) Engine.RunOnLoop(() => drag.OnDrag(data));
+        if (end != null) Engine.RunOnLoop(() => end.OnEndDrag(data));
     }
 
     static T Handler<T>(GameObject go) where T : class

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
-using UnityEngine;
 using Xunit;
 
 /// <summary>J17–J22: the scene list and the scene editor, driven from the Menu.</summary>
@@ -26,13 +25,15 @@ public class SceneTests
         s.Run("OnClickScene", "tap ScrollViewContent/0");
     }
 
-    /// <summary>Moves and resizes the object as a drag would, then saves it through the editor's method.</summary>
-    static void Drag(Session s, string path, string save)
+    /// <summary>
+    /// Drags the object at the screen's centre in the move mode by (108, 192), then in the scale mode grows it by
+    /// (108, 84), back in the edit mode. Its centre ends at (0.1, 0.1) of the panel; what it was (w, h) gains (0.1, 0.04375).
+    /// </summary>
+    static double[] Drag(Session s, int tapMode, double w, double h)
     {
-        var rt = s.Host.Find(path).GetComponent<RectTransform>();
-        rt.localPosition = new Vector3(108, 192, 0);
-        rt.sizeDelta = new Vector2(216, 192);
-        s.Run(save + " " + path);
+        s.Run("OnClickChangeTapModeButton " + tapMode, "drag Panel 540 960 648 1152", "OnClickChangeTapModeButton " + tapMode,
+            "drag Panel 648 1152 756 1236", "OnClickChangeTapModeButton " + tapMode);
+        return new[] { 0.1 - (w + 0.1) / 2, 0.1 - (h + 0.04375) / 2, w + 0.1, h + 0.04375 };
     }
 
     [Fact]
@@ -89,8 +90,10 @@ public class SceneTests
         s.Run("tap EventArea/1");
         Assert.Equal("Scenes/Make/EventEdit", Top(s));
         s.Run("OnClickBackButton");
-        Drag(s, "EventArea/0", "SaveEvent");
-        Near(new[] { 0, 0.05, 0.2, 0.1 }, Rect(s, "events", areas + " order by id limit 1"));
+        // a drag in the edit mode, or in the move mode on empty panel, changes nothing
+        s.Run("drag Panel 540 960 648 1152", "OnClickChangeTapModeButton 0", "drag Panel 300 1500 408 1692", "OnClickChangeTapModeButton 0", "OnClickChangeTapModeButton 0");
+        Near(new[] { -0.05, -0.028125, 0.1, 0.05625 }, Rect(s, "events", areas + " order by id limit 1"));
+        Near(Drag(s, 0, 0.1, 0.05625), Rect(s, "events", areas + " order by id limit 1"));
 
         s.Run("hold EventArea/1", "DeleteDialog.OnClickOk");
         Assert.Equal("1", s.Rows("select count(*) from events where " + areas));
@@ -113,8 +116,7 @@ public class SceneTests
 
         s.Run("tap ImageArea/0", "set TypeDropdown 1", "tap ScrollViewContent/1");
         Assert.Equal("1", s.Rows("select name from images where id = (select image_id from scene_images where " + si + ")"));
-        Drag(s, "ImageArea/0", "SaveSceneImage");
-        Near(new[] { 0, 0.05, 0.2, 0.1 }, Rect(s, "scene_images", si));
+        Near(Drag(s, 1, w, h), Rect(s, "scene_images", si));
 
         Assert.Contains("（表示）", s.Run("hold ImageArea/0"));
         Assert.Contains("（非表示）", s.Run("OnClickChangeVisibleSceneImageButton"));

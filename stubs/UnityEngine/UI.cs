@@ -1,5 +1,5 @@
 // Stands in for the engine's UI (UnityEngine.UI), its events (UnityEngine.Events) and the pointer
-// handler interfaces (UnityEngine.EventSystems). Controls fire onValueChanged only when the value
+// and drag handler interfaces (UnityEngine.EventSystems). Controls fire onValueChanged only when the value
 // really changes.
 using System;
 using System.Collections.Generic;
@@ -54,12 +54,16 @@ namespace UnityEngine.EventSystems
     {
         public PointerEventData(EventSystem eventSystem) : base(eventSystem) { }
         public Vector2 position { get; set; }
+        public Vector2 delta { get; set; }
     }
 
     public interface IEventSystemHandler { }
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
     public interface IPointerClickHandler : IEventSystemHandler { void OnPointerClick(PointerEventData eventData); }
+    public interface IBeginDragHandler : IEventSystemHandler { void OnBeginDrag(PointerEventData eventData); }
+    public interface IDragHandler : IEventSystemHandler { void OnDrag(PointerEventData eventData); }
+    public interface IEndDragHandler : IEventSystemHandler { void OnEndDrag(PointerEventData eventData); }
 }
 
 namespace UnityEngine.UI

@@ -8,8 +8,6 @@ using UnityEngine.EventSystems;
 public class SceneEditDragPanel : MonoBehaviour, IBeginDragHandler, IDragHandler, IEndDragHandler
 {
     private SceneEditController controller;
-    private int tapMode1;
-    private int tapMode2;
 
     // ドラッグ中のクリック範囲または画像（なければnull）
     private RectTransform target;
@@ -18,13 +16,11 @@ public class SceneEditDragPanel : MonoBehaviour, IBeginDragHandler, IDragHandler
     {
         target = null;
         controller = GameObject.FindObjectOfType<SceneEditController>();
-        tapMode1 = controller.GetTapMode1();
-        tapMode2 = controller.GetTapMode2();
-        if (tapMode2 == SceneEditController.TAPMODE2_EDIT) return;
+        if (controller.GetTapMode2() == SceneEditController.TAPMODE2_EDIT) return;
 
         // The press point relative to the screen centre, in the canvas's units, as the areas place their children.
         Vector2 pos = (eventData.position - new Vector2(Screen.width / 2f, Screen.height / 2f)) * canvasScale();
-        var area = tapMode1 == SceneEditController.TAPMODE1_EVENT ? controller.EventArea : controller.ImageArea;
+        var area = controller.GetTapMode1() == SceneEditController.TAPMODE1_EVENT ? controller.EventArea : controller.ImageArea;
         foreach (Transform child in area.transform)
         {
             var rect = child.GetComponent<RectTransform>();
@@ -41,7 +37,7 @@ public class SceneEditDragPanel : MonoBehaviour, IBeginDragHandler, IDragHandler
     {
         if (target == null) return;
         Vector2 delta = eventData.delta * canvasScale();
-        if (tapMode2 == SceneEditController.TAPMODE2_MOVE)
+        if (controller.GetTapMode2() == SceneEditController.TAPMODE2_MOVE)
         {
             target.localPosition = target.localPosition + (Vector3)delta;
         }
@@ -55,7 +51,7 @@ public class SceneEditDragPanel : MonoBehaviour, IBeginDragHandler, IDragHandler
     public void OnEndDrag(PointerEventData eventData)
     {
         if (target == null) return;
-        if (tapMode1 == SceneEditController.TAPMODE1_EVENT)
+        if (controller.GetTapMode1() == SceneEditController.TAPMODE1_EVENT)
         {
             controller.SaveEvent(target.gameObject);
         }

@@ -82,6 +82,10 @@ public class GamePlayController : MonoBehaviour {
         v.DownloadGame(this.gameId, (data) => {
           this.data = data;
           this.count = 0;
+          if (data == null) {
+            showDownloadError();
+            return;
+          }
           // All image downloads start at once; finishLoadImageFb builds the game only when every
           // texture has arrived.
           for (int i = 0; i < data.GetImages().Count; i++) {
@@ -98,7 +102,7 @@ public class GamePlayController : MonoBehaviour {
     www.SetRequestHeader("Content-Type", "application/json");
     www.downloadHandler = new DownloadHandlerBuffer();
     yield return www.SendWebRequest(); 
-    if (www.isNetworkError) {
+    if (www.isNetworkError || www.isHttpError) {
       print(www.error);
     } else {
       string buffer = www.downloadHandler.text;
@@ -107,6 +111,7 @@ public class GamePlayController : MonoBehaviour {
       this.textureDic = new Dictionary<string, Texture2D>();
       StartCoroutine(loadImage(this.data.GetImages(), 0));
     }
+    www.Dispose();
   }
 
   IEnumerator loadImage(List<string> images, int index) {
@@ -127,7 +132,7 @@ public class GamePlayController : MonoBehaviour {
     // Progress shows the share finished before this image, with the decimals cut off, e.g. 3 of 8
     // gives "37%".
     DownloadProgress.text = ((float)index / (float)images.Count * 100).ToString().Split(new char[] {'.'})[0] + "%";
-    if (www.isNetworkError) {
+    if (www.isNetworkError || www.isHttpError) {
         print(www.error);
     }
     else {
@@ -135,21 +140,31 @@ public class GamePlayController : MonoBehaviour {
 
       tex.LoadImage(www.downloadHandler.data);
       this.textureDic.Add(images[index], tex);
-      // The next image is requested only after this one succeeds; a network error stops the chain
-      // and the game is never built.
+      // The next image is requested only after this one succeeds; an error stops the chain and
+      // the game is never built.
       StartCoroutine(loadImage(images, index + 1));
     }
+    www.Dispose();
   }
 
   void loadImageFb(FirebaseUtil fv, List<string> images, int index) {
     string imageName = images[index].Split(new char[] { '/' })[1];
     fv.DownloadImage(this.gameId, imageName, (tex) => {
-      // A failed download adds nothing and does not advance the count, so the game is never built.
+      // A failed download adds nothing and does not advance the count: the game is not built and
+      // the failure is shown.
       if (tex != null) {
         textureDic.Add(images[index], tex);
         finishLoadImageFb(images);
+      } else {
+        showDownloadError();
       }
     });
+  }
+
+  void showDownloadError() {
+    DownloadDialog.SetActive(false);
+    DebugText.gameObject.SetActive(true);
+    DebugText.text = "ダウンロードに失敗しました。";
   }
 
   void finishLoadImageFb(List<string> images) {
@@ -307,14 +322,16 @@ public class GamePlayController : MonoBehaviour {
     www.downloadHandler = new DownloadHandlerBuffer();
     yield return www.SendWebRequest();
 
-    if (www.isNetworkError) {
+    if (www.isNetworkError || www.isHttpError) {
       print(www.error);
+      this.LikeButton.interactable = true;
     } else {
       // The like is recorded locally only on success, which showClearArea uses to keep the button
       // disabled.
       LikeDm.SaveId(this.gameId);
       print("ok");
     }
+    www.Dispose();
   }
 
   public void OnClickTweetButton() {
@@ -592,6 +609,9 @@ public class GamePlayController : MonoBehaviour {
   }
 
   void OnDestroy() {
-    data.DestroyTex();
+    // data is null when the game was never downloaded.
+    if (data != null) {
+      data.DestroyTex();
+    }
   }
 }

@@ -154,7 +154,7 @@ public class MenuController : MonoBehaviour, IBackScreen
                 UploadDialog.SetActive(true);
                 UploadDialogText.text = "アップロードしています…";
                 // Sends the opposite of the current flag. The local flag changes only after the
-                // server answers.
+                // server accepts it.
                 StartCoroutine(changePublished(!game.GetPublicFlag()));
             });
         }
@@ -175,18 +175,20 @@ public class MenuController : MonoBehaviour, IBackScreen
 
         yield return www.SendWebRequest();
 
-        if (www.isNetworkError)
+        if (www.isNetworkError || www.isHttpError)
         {
             print(www.error);
+            showErrorDialog();
         }
         else
         {
-            // The local flag and saved game are updated only when the request reached the server.
+            // The local flag and saved game are updated only when the server accepted the change.
             UploadDialog.SetActive(false);
             game.SetPublicFlag(flag);
             game.Save();
             showGameStatus();
         }
+        www.Dispose();
     }
 
     public void OnClickUpload()
@@ -285,16 +287,16 @@ public class MenuController : MonoBehaviour, IBackScreen
 
         yield return www.SendWebRequest();
 
-        // Only transport failures take this branch. HTTP error statuses go to the else path.
-        if (www.isNetworkError)
+        // Transport failures and HTTP error statuses stop the upload here.
+        if (www.isNetworkError || www.isHttpError)
         {
             print(www.error);
             showErrorDialog();
         }
         else
         {
-            // 201 means the server created the user, so its id is stored. On any other status the
-            // stored creator id is kept as it was.
+            // 201 means the server created the user, so its id is stored. On any other success
+            // status the stored creator id is kept as it was.
             if (www.responseCode == 201)
             {
                 UserDto serverUser = JsonUtility.FromJson<UserDto>(www.downloadHandler.text);
@@ -302,6 +304,7 @@ public class MenuController : MonoBehaviour, IBackScreen
             }
             StartCoroutine(createGameHeader(PersistentUtil.GetCreatorId()));
         }
+        www.Dispose();
     }
 
     private IEnumerator createGameHeader(string userId)
@@ -329,7 +332,7 @@ public class MenuController : MonoBehaviour, IBackScreen
 
         yield return www.SendWebRequest();
 
-        if (www.isNetworkError)
+        if (www.isNetworkError || www.isHttpError)
         {
             print(www.error);
             showErrorDialog();
@@ -350,6 +353,7 @@ public class MenuController : MonoBehaviour, IBackScreen
             // after the previous one succeeds.
             uploadGame();
         }
+        www.Dispose();
 
 
     }
@@ -443,7 +447,7 @@ public class MenuController : MonoBehaviour, IBackScreen
 
         yield return www.SendWebRequest();
 
-        if (www.isNetworkError)
+        if (www.isNetworkError || www.isHttpError)
         {
             print(www.error);
             showErrorDialog();
@@ -452,6 +456,7 @@ public class MenuController : MonoBehaviour, IBackScreen
         {
             StartCoroutine(sendFinish(header.gameId));
         }
+        www.Dispose();
     }
 
     private void showErrorDialog()
@@ -475,9 +480,10 @@ public class MenuController : MonoBehaviour, IBackScreen
 
         yield return www.SendWebRequest();
 
-        if (www.isNetworkError)
+        if (www.isNetworkError || www.isHttpError)
         {
             print(www.error);
+            showErrorDialog();
         }
         else
         {
@@ -488,6 +494,7 @@ public class MenuController : MonoBehaviour, IBackScreen
             game.Save();
             showGameStatus();
         }
+        www.Dispose();
     }
 
     public void OnClickReset()

@@ -47,9 +47,8 @@ public class PlayGameListController : BaseController, IBackScreen
 		www.certificateHandler = new EGMCertificateHandler();
 		yield return www.SendWebRequest();
 
-		// Only network errors are caught here; an HTTP error status falls through and its body is
-		// parsed as a game list.
-		if (www.isNetworkError)
+		// A network error and an HTTP error status both show the error instead of a list.
+		if (www.isNetworkError || www.isHttpError)
 		{
 			Debug.Log(www.error);
 			DebugText.gameObject.SetActive(true);
@@ -67,6 +66,7 @@ public class PlayGameListController : BaseController, IBackScreen
 
 			showGames(firebase);
 		}
+		www.Dispose();
 
 	}
 

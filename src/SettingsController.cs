@@ -120,7 +120,7 @@ public class SettingsController : MonoBehaviour
 
 	/// <summary>
 	/// Posts the creator id and name to the server. Only a 201 reply updates the stored creator id;
-	/// any other status closes the dialog and changes nothing.
+	/// any other success status closes the dialog and changes nothing.
 	/// </summary>
 	private IEnumerator sendUserName()
 	{
@@ -140,8 +140,8 @@ public class SettingsController : MonoBehaviour
 		www.downloadHandler = new DownloadHandlerBuffer();
 		yield return www.SendWebRequest();
 
-		// An HTTP error status is not a network error, so it does not show the error dialog.
-		if (www.isNetworkError)
+		// A network error and an HTTP error status both show the error dialog.
+		if (www.isNetworkError || www.isHttpError)
 		{
 			print(www.error);
 			showErrorDialog();
@@ -156,6 +156,7 @@ public class SettingsController : MonoBehaviour
 			}
 			UploadDialog.SetActive(false);
 		}
+		www.Dispose();
 	}
 
 	// Update is called once per frame

@@ -137,6 +137,12 @@ public class MenuTests
         Assert.Equal("{\"games\":[]}", PublishedGames(server));
         Assert.Contains("PublicText \"公開\"", s.Run("OnClickPublished", "ResetConfirmDialog.OnClickOk"));
         Assert.Contains("<sbsep>たろう", PublishedGames(server));
+        // The server out of reach: the error shows, the upload dialog closes and the flag stays.
+        PersistentUtil.SetBaseUrl("http://127.0.0.1:1/");
+        s.Run("OnClickPublished", "ResetConfirmDialog.OnClickOk");
+        Assert.Contains("MessageText \"アップロードに失敗しました。", s.Screen);
+        Assert.DoesNotContain(" UploadDialog\n", s.Screen.Replace("\r", ""));
+        Assert.Contains("PublicText \"公開\"", s.Screen);
     }
 
     [Fact]

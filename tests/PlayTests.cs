@@ -46,6 +46,10 @@ public class PlayTests
         Assert.Contains("DebugText \"Connection refused", s.Screen);
         Assert.Contains("Indicator", s.Screen);
         Assert.DoesNotContain("GameCellPrefab(Clone)", s.Screen);
+        // An HTTP error status is shown the same way, not read as a list.
+        using var server = new Server();
+        using var e = new Session(server.Url + "x/");
+        Assert.Contains("DebugText \"HTTP/1.1 404 Not Found\"", e.Run("OnClickPlayButton"));
     }
 
     [Fact]
@@ -62,6 +66,11 @@ public class PlayTests
         Assert.Contains("DownloadProgress \"100%\"", Play(other.Screen));
         Assert.Contains("MessageText \"脱出成功！\"", other.Run(Walk1.SkipLast(1).ToArray()));
         Assert.Contains("ClearArea", other.Run(Walk1.Last()));
+        // An image missing in the cloud: the failure shows in place of the download dialog.
+        System.IO.File.Delete(System.IO.Path.Combine(s.Data, "storage", id, "prodimages", "key.png"));
+        other.Run("OnClickBackButton", "MessageDialog.OnClickOk", "tap ScrollViewContent/0", "OnClickPlayButton");
+        Assert.Contains("DebugText \"ダウンロードに失敗しました。\"", Play(other.Screen));
+        Assert.DoesNotContain("DownloadDialog", Play(other.Screen));
     }
 
     [Fact]

@@ -30,6 +30,11 @@ public class SettingsTests
         Assert.DoesNotContain("UploadDialog", s.Screen);
         Assert.Equal("", PersistentUtil.GetCreatorId());
         Assert.DoesNotContain("OkDialog", s.Run("OkDialog.OnClickOk"));
+        // An HTTP error status from the server is a failure too.
+        using var server = new Server();
+        using var e = new Session(server.Url + "x/");
+        e.Run("OnClickSettingsButton");
+        Assert.Contains("MessageText \"アップロードに失敗しました。", Name(e));
     }
 
     [Fact]

@@ -62,7 +62,7 @@ namespace UnityEngine.Networking
     {
     }
 
-    public class UnityWebRequest
+    public class UnityWebRequest : IDisposable
     {
         static readonly HttpRequestOptionsKey<UnityWebRequest> requestKey = new HttpRequestOptionsKey<UnityWebRequest>("UnityWebRequest");
         static readonly HttpClient client = new HttpClient(new HttpClientHandler {
@@ -81,6 +81,7 @@ namespace UnityEngine.Networking
         public DownloadHandler downloadHandler { get; set; }
         public CertificateHandler certificateHandler { get; set; }
         public bool isNetworkError { get; private set; }
+        public bool isHttpError { get { return responseCode >= 400; } }
         public string error { get; private set; }
         public long responseCode { get; private set; }
 
@@ -136,6 +137,11 @@ namespace UnityEngine.Networking
                 }
             });
             return op;
+        }
+
+        // Nothing native is held here: the HTTP message is released when its response is in.
+        public void Dispose()
+        {
         }
     }
 }

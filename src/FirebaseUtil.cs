@@ -3,6 +3,7 @@ using UnityEngine.UI;
 using Firebase;
 using Firebase.Auth;
 using Firebase.Storage;
+using Firebase.Extensions;
 
 public class FirebaseUtil
 { 
@@ -10,13 +11,13 @@ public class FirebaseUtil
     /// <summary>
     /// act runs only after sign-in succeeds, with storage already set. On cancel or fault it is
     /// never called and storage stays null, so the other methods should only be used from act
-    /// onward. act runs inside the continuation, which ContinueWith does not route back to Unity's
-    /// main thread.
+    /// onward. act and every callback here run on Unity's main thread (ContinueWithOnMainThread),
+    /// so they may touch textures and the UI.
     /// </summary>
     public FirebaseUtil(System.Action<FirebaseUtil> act)
     {
         var auth = FirebaseAuth.DefaultInstance;
-        auth.SignInWithEmailAndPasswordAsync("app-user@mail.example", "YOUR_PASSWORD").ContinueWith(
+        auth.SignInWithEmailAndPasswordAsync("app-user@mail.example", "YOUR_PASSWORD").ContinueWithOnMainThread(
             task => {
                 if (task.IsCanceled)
                 {
@@ -46,11 +47,11 @@ public class FirebaseUtil
         // stored file.
         StorageReference reference = storage.RootReference.Child(gameId +  "/game.json");
 
-        reference.PutBytesAsync(System.Text.Encoding.UTF8.GetBytes(json)).ContinueWith((task) => {
+        reference.PutBytesAsync(System.Text.Encoding.UTF8.GetBytes(json)).ContinueWithOnMainThread((task) => {
             // callback gets false on failure or cancel and true once the upload finished.
             if (task.IsFaulted || task.IsCanceled)
             {
-                Debug.Log(task.Exception.ToString());
+                Debug.Log(task.IsCanceled ? "Canceled" : task.Exception.ToString());
                 callback(false);
             }
             else
@@ -75,7 +76,7 @@ public class FirebaseUtil
 
         // The limit is 10 * 1024 * 1024 = 10,485,760 bytes. A larger file makes the task fail, so
         // callback gets null.
-        reference.GetBytesAsync(10 * 1024 * 1024).ContinueWith((task) => {
+        reference.GetBytesAsync(10 * 1024 * 1024).ContinueWithOnMainThread((task) => {
             if (task.IsFaulted || task.IsCanceled)
             {
                 Debug.Log("error");
@@ -98,7 +99,7 @@ public class FirebaseUtil
 
         // This resolves a download URL instead of the bytes. callback gets null when the object
         // cannot be resolved.
-        reference.GetDownloadUrlAsync().ContinueWith((task) => {
+        reference.GetDownloadUrlAsync().ContinueWithOnMainThread((task) => {
             if (task.IsFaulted || task.IsCanceled)
             {
                 
@@ -124,10 +125,10 @@ public class FirebaseUtil
         // replaces the earlier image.
         StorageReference reference = storage.RootReference.Child(gameId + "/prodimages/" + name);
 
-        reference.PutBytesAsync(image).ContinueWith((task) => {
+        reference.PutBytesAsync(image).ContinueWithOnMainThread((task) => {
             if (task.IsFaulted || task.IsCanceled)
             {
-                Debug.Log(task.Exception.ToString());
+                Debug.Log(task.IsCanceled ? "Canceled" : task.Exception.ToString());
                 callback(false);
             }
             else
@@ -146,7 +147,7 @@ public class FirebaseUtil
         // This must build the same path as UploadImage for the URL to point at the uploaded image.
         StorageReference reference = storage.RootReference.Child(gameId + "/prodimages/" + imageName);
 
-        reference.GetDownloadUrlAsync().ContinueWith((task) => {
+        reference.GetDownloadUrlAsync().ContinueWithOnMainThread((task) => {
             if (task.IsFaulted || task.IsCanceled)
             {
                 callback(null);
@@ -170,7 +171,7 @@ public class FirebaseUtil
         StorageReference reference = storage.RootReference.Child(gameId + "/prodimages/" + imageName);
 
         // The same 10,485,760-byte limit as DownloadGame applies here.
-        reference.GetBytesAsync(10 * 1024 * 1024).ContinueWith((task) => {
+        reference.GetBytesAsync(10 * 1024 * 1024).ContinueWithOnMainThread((task) => {
             if (task.IsFaulted || task.IsCanceled)
             {
                 Debug.Log("error");

@@ -71,6 +71,10 @@ public class RootDto {
 			this.processes = new ProcessDto[0];
 		}
 
+		if(images == null){
+			this.images = new ImageDto[0];
+		}
+
 		foreach(SceneDto scene in this.scenes){
 			scene.Init(dic);
 		}

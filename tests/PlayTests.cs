@@ -247,6 +247,8 @@ public class PlayTests
             P(21, Process.MESSAGE, "a"), P(22, Process.MESSAGE, "b"), P(23, Process.MESSAGE, "c"), P(24, Process.MESSAGE, "d"),
             P(25, Process.MESSAGE, "e"), P(26, Process.MESSAGE, "f"), P(99, Process.EXIT, "") });
         Assert.Equal("a d", Values(p.MakeRunProcess(d, new[] { 1, 2, 3, 4 })));
+        // A game without an images array initialises like one with none.
+        new RootDto().Init(new Dictionary<string, UnityEngine.Texture2D>());
         // EXIT two IFs down ends the outer list too; the next run starts afresh.
         Assert.Equal("f", Values(p.MakeRunProcess(d, new[] { 5, 7 })));
         Assert.Equal("after", Values(p.MakeRunProcess(d, new[] { 7 })));

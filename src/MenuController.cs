@@ -552,9 +552,12 @@ public class MenuController : MonoBehaviour, IBackScreen
 
     public void OnClickExportJson()
     {
-        // The file name is the game name, so the same name overwrites an earlier export.
-        FileInfo outFile = new FileInfo(Application.persistentDataPath + "/" + game.GetName() + ".json");
-        MonoBehaviour.print($"{Application.persistentDataPath}/{game.GetName()}.json");
+        // The file name is the game name, with each character that a file name cannot hold (such as
+        // '/') made '_', so the file stays in persistentDataPath. The same name overwrites an
+        // earlier export.
+        string fileName = string.Join("_", game.GetName().Split(Path.GetInvalidFileNameChars()));
+        FileInfo outFile = new FileInfo(Application.persistentDataPath + "/" + fileName + ".json");
+        MonoBehaviour.print($"{Application.persistentDataPath}/{fileName}.json");
 
         StreamWriter sw = outFile.CreateText();
         var data = game.CreateDto();

@@ -559,8 +559,10 @@ public class MenuController : MonoBehaviour, IBackScreen
         FileInfo outFile = new FileInfo(Application.persistentDataPath + "/" + fileName + ".json");
         MonoBehaviour.print($"{Application.persistentDataPath}/{fileName}.json");
 
-        StreamWriter sw = outFile.CreateText();
+        // The file is opened only once the DTO is made, so a game that cannot be exported (a scene
+        // without a background) leaves an earlier export as it was.
         var data = game.CreateDto();
+        StreamWriter sw = outFile.CreateText();
         var json = JsonUtility.ToJson(data);
         // Textures are released once the DTO is serialized, since only the JSON string is written
         // afterwards.

@@ -171,6 +171,12 @@ public class MenuTests
         var json = File.ReadAllText(Path.Combine(s.Data, "サンプル1 はじめての脱出.json"));
         Assert.Contains("\"gameName\":\"サンプル1 はじめての脱出\"", json);
         Assert.Contains("\"backgroundImage\":\"1/room.png\"", json);
+        // A game that cannot be exported (scene1 has no background) leaves the earlier export as it was.
+        File.WriteAllText(Path.Combine(s.Data, "G14.json"), "old");
+        s.Run("OnClickBack", "OnClickTitle");
+        s.MakeGame("G14");
+        s.Run("OnClickExportJson");
+        Assert.Equal("old", File.ReadAllText(Path.Combine(s.Data, "G14.json")));
     }
 
     [Fact]

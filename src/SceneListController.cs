@@ -193,6 +193,12 @@ public class SceneListController : BaseController, IBackScreen
     }
     else
     {
+      // A deleted end scene leaves the game without one.
+      if (game.GetEndSceneId() == currentScene.GetId())
+      {
+        game.SetEndSceneId(-1);
+        game.Save();
+      }
       currentScene.Delete();
       currentScene = null;
       showScenes();

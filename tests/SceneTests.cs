@@ -54,8 +54,10 @@ public class SceneTests
 
         s.Run("hold ScrollViewContent/1", "OnClickMenuDelete", "SceneDeleteDialog.OnClickOk");
         Assert.Contains("開始シーンになっているため削除できません。", s.Screen);
-        s.Run("ErrorDialog.OnClickOk", "hold ScrollViewContent/0", "OnClickMenuDelete", "SceneDeleteDialog.OnClickOk");
+        // scene1, the end scene, is deleted: the game has no end scene left.
+        s.Run("ErrorDialog.OnClickOk", "hold ScrollViewContent/0", "OnClickMenuEndScene", "hold ScrollViewContent/0", "OnClickMenuDelete", "SceneDeleteDialog.OnClickOk");
         Assert.Equal("scene2", s.Rows("select name from scenes where game_id = (select id from games where name = 'G17')"));
+        Assert.Equal("-1", s.Rows("select end_scene_id from games where name = 'G17'"));
         Assert.DoesNotContain("\"scene1\"", s.Screen);
     }
 

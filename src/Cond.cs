@@ -51,7 +51,7 @@ public class Cond {
 	//条件のValueからラベルを作成する
 	public static CondResult CreateLabel(string valueOrg){
 		// Formats read here: "flag:ID=t|f", "num:ID=N", "use_item:ID" and "has_item:ID"; any other
-		// type falls into the item branch.
+		// non-empty value falls into the item branch, and the empty value gives an empty label.
 		string[] tmpArray = valueOrg.Split(':');
 		string type = tmpArray[0];
 		string label = string.Empty;
@@ -72,7 +72,7 @@ public class Cond {
 				// For numeric flags the index is the value itself, e.g. "num:3=5" gives 5.
 				valueIndex = int.Parse(values[1]);
 			}
-		} else {
+		} else if(valueOrg != string.Empty){
 			//アイテムが対象の場合
 			item = ItemDm.GetItem(int.Parse(tmpArray[1]));
 			if(type == "use_item"){

@@ -649,14 +649,16 @@ public class GameDm : BaseDm {
                     );
                     eventDm.Save();
 
-                    // The steps of item events keep whatever number they were created with, since
-                    // no SetNumber call is made here.
+                    // Steps are numbered from 0 in the order they are listed, as for scene events.
+                    int processNumber = 0;
                     foreach (int processId in ev.processes) {
                         ProcessDm processDm = ProcessDm.GetProcess(processDic[processId]);
                         processDm.SetItemId(itemDic[item.id]);
                         processDm.SetItemStateId(itemStateDic[itemState.id]);
                         processDm.SetEventId(eventDm.GetId());
+                        processDm.SetNumber(processNumber);
                         processDm.Save();
+                        processNumber++;
                     }
                 }
             }

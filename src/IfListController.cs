@@ -33,12 +33,10 @@ public class IfListController : BaseController, IBackScreen
         if (process != null)
         {
             // The stored value is the conditions joined by single spaces, the same format
-            // OnClickBackButton writes back; each space-separated token becomes one Cond.
-            var condsSrc = process.GetValue().Split(' ');
+            // OnClickBackButton writes back; each non-empty space-separated token becomes one Cond.
+            var condsSrc = process.GetValue().Split(new char[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
             foreach (var cond in condsSrc)
             {
-                // An empty stored value still splits into one empty token, so this adds one Cond
-                // rather than none.
                 conds.Add(new Cond(-1, cond));
             }
         }

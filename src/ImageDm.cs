@@ -230,11 +230,14 @@ public class ImageDm : BaseDm {
     }
 
     /// <summary>
-    /// Removes every image row of the game, but deletes only the file at this instance's path. The
-    /// files of the rows themselves stay in storage.
+    /// Removes every image row of the game, and the file of each row.
     /// </summary>
     public void DeleteFromGameIns(int gameId) {
-        ImageUtil.DeleteFile(this.path);
+        for (int type = TYPE_SCENE; type <= TYPE_SCENE_PART_DEFAULT; type++) {
+            foreach (ImageDm image in this.GetImagesInGameIns(gameId, type)) {
+                ImageUtil.DeleteFile(image.GetPath());
+            }
+        }
 
         this.initWrite();
 

@@ -160,8 +160,8 @@ public class SceneDm: BaseDm {
 		param[":id"] = sceneId;
 
 		DataTable dt = this.sqlDB.ExecuteQuery(sql,param);
-		// On a miss this returns before finishReadis called.
 		if(dt.Rows.Count == 0){
+			this.finishRead();
 			return null;
 		}
 		DataRow dr = dt.Rows[0];

@@ -218,8 +218,8 @@ public class SceneImageDm: BaseDm {
 		param[":id"] = id;
 
 		DataTable dt = this.sqlDB.ExecuteQuery(sql,param);
-		// On a miss this returns before finishRead is called.
 		if(dt.Rows.Count == 0){
+			this.finishRead();
 			return null;
 		}
 		DataRow dr = dt.Rows[0];

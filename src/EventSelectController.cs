@@ -351,7 +351,7 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
     {
         var max = 256;
         // Input is cut to 256 characters. For example, a 300-character paste keeps its first 256.
-        if (this.MessageInputField.text.Length >= max)
+        if (this.MessageInputField.text.Length > max)
         {
             this.MessageInputField.text = this.MessageInputField.text.Remove(max);
         }

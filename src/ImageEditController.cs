@@ -89,11 +89,13 @@ public class ImageEditController : BaseController
     void showImage()
     {
         var texture = ImageUtil.ReadFile(imageDm.GetPath());
-        // Added to tex2ds so OnDestroy releases it through destroyTex2dsAndSprites.
+        // Added to tex2ds, and its sprite to sprites, so OnDestroy releases both through
+        // destroyTex2dsAndSprites.
         tex2ds.Add(texture);
 
         var image = SrcImage.GetComponent<Image>();
         image.sprite = Sprite.Create(texture, new Rect(0, 0, texture.width, texture.height), Vector2.zero);
+        sprites.Add(image.sprite);
 
     }
 

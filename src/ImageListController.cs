@@ -194,9 +194,8 @@ public class ImageListController : BaseController, IBackScreen
             {
                 foreach (Transform child in ScrollViewContent.transform)
                 {
-                    // Only the frames are hidden here, so other cells may still report IsSelected
-                    // as true.
-                    child.gameObject.GetComponent<ImageTextCell>().Frame.SetActive(false);
+                    // Every cell is deselected, its frame hidden with it.
+                    child.gameObject.GetComponent<ImageTextCell>().SetSelected(false);
                 }
 
                 //現在の画像

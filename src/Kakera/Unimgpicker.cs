@@ -11,9 +11,14 @@ namespace Kakera
         public event ErrorDelegate Failed;
 
         /// <summary>
-        /// The Android picker is always used here, whatever the platform.
+        /// The Android picker on an Android build; in the editor and on other platforms the
+        /// unsupported picker, which reports the failure through OnFailure.
         /// </summary>
+#if UNITY_ANDROID && !UNITY_EDITOR
         private IPicker picker = new PickerAndroid();
+#else
+        private IPicker picker = new PickerUnsupported();
+#endif
 
         public void Show(string title, string outputFileName, int maxSize)
         {

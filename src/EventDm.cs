@@ -189,7 +189,7 @@ public class EventDm : BaseDm
 
 		Event.Save();
 
-		ProcessDm process = new ProcessDm(-1, gameId, fromSceneId, -1, -1, Event.GetId(), -1, 1, toSceneId.ToString(), -1);
+		ProcessDm process = new ProcessDm(-1, gameId, fromSceneId, -1, -1, Event.GetId(), -1, Process.MOVE, toSceneId.ToString(), -1);
 		process.Save();
 
         // 設定変更フラグを立てる

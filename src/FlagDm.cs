@@ -262,10 +262,10 @@ public class FlagDm : BaseDm
 		{
 			int processType = process.GetProcessType();
 			// フラグを仕様する処理をチェック
-			if (processType == 3 || processType == 10 || processType == 11)
+			if (processType == Process.FLAG || processType == Process.ADD_NUM || processType == Process.CLEAR_NUM)
 			{
-				// For types 3, 10 and 11 the value starts with the flag id before a colon, for
-				// example "5:1" points at flag 5.
+				// For these types the value starts with the flag id before a colon, for example
+				// "5:1" points at flag 5.
 				string[] values = process.GetValue().Split(':');
 				if (int.Parse(values[0]) == this.id)
 				{
@@ -273,7 +273,7 @@ public class FlagDm : BaseDm
 				}
 			}
 			// 条件に参照されているかチェック
-			else if (processType == 4 || processType == 5)
+			else if (processType == Process.IF_AND || processType == Process.IF_OR)
 			{
 				// For condition types the value is a list of terms split by spaces, such as
 				// "flag:5=1 num:7=3". Only the "flag" and "num" terms name a flag id, the number

@@ -406,7 +406,7 @@ public class ProcessDm : BaseDm
     }
 
     /// <summary>
-    /// Export records for all actions in the game except those under event types 2, 3 and 4.
+    /// Export records for all actions in the game except those under move events.
     /// Children are given as id arrays. A parent filtered out or in another game makes the lookup
     /// throw.
     /// </summary>
@@ -428,10 +428,10 @@ public class ProcessDm : BaseDm
         ";
         Dictionary<string, object> parameters = new Dictionary<string, object> ();
         parameters [":gameId"] = gameId;
-        // アイテム状態別を除外
-        parameters [":eventType1"] = 3;
-        parameters [":eventType2"] = 2;
-        parameters [":eventType3"] = 4;
+        // 移動イベントを除外
+        parameters [":eventType1"] = (int)EventType.MOVE_LEFT;
+        parameters [":eventType2"] = (int)EventType.MOVE_RIGHT;
+        parameters [":eventType3"] = (int)EventType.MOVE_DOWN;
         DataTable table = sqlDB.ExecuteQuery (query, parameters);
         Debug.Log (table.Rows.Count);
         foreach (DataRow row in table.Rows) {

@@ -358,9 +358,9 @@ public class SceneImageDm: BaseDm {
 	public bool CheckDelete(int gameId){
 		//チェック対象とするプロセスタイプ
 		List<int> checkTargets = new List<int>(){
-			8,
-			9,
-			13
+			Process.SHOW_IMAGE,
+			Process.HIDE_IMAGE,
+			Process.CHANGE_IMAGE
 		};
 
 		//プロセスの数だけループする
@@ -369,7 +369,7 @@ public class SceneImageDm: BaseDm {
 			if(checkTargets.IndexOf(process.GetProcessType()) > -1){
 				int value = 0;
 				//メニュー画像設定の場合
-				if(process.GetProcessType() == 13){
+				if(process.GetProcessType() == Process.CHANGE_IMAGE){
 					//メニュー画像設定のバリューはコロン区切りになっているので
 					//画像IDだけを抜き出す
 					value = int.Parse(process.GetValue().Split(':')[0]);

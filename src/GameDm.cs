@@ -474,7 +474,7 @@ public class GameDm : BaseDm {
 
             game.IncrementImageCounter();
             string filenameImage = "image" + game.GetImageCounter().ToString();
-            ImageDm imageDm = new ImageDm(gameId : game.GetId(), name : filenameImage, path : image.image, type : 1);
+            ImageDm imageDm = new ImageDm(gameId : game.GetId(), name : filenameImage, path : image.image, type : ImageDm.TYPE_SCENE_PART);
             imageDm.Save();
             imagePathDic.Add(image.image, imageDm.GetId());
 
@@ -490,7 +490,7 @@ public class GameDm : BaseDm {
             // another background's.
             game.IncrementImageCounter();
             string filenameBG = "image" + game.GetImageCounter().ToString();
-            ImageDm bgImage = new ImageDm(gameId : game.GetId(), name : filenameBG, path : scene.backgroundImage, type : 0);
+            ImageDm bgImage = new ImageDm(gameId : game.GetId(), name : filenameBG, path : scene.backgroundImage, type : ImageDm.TYPE_SCENE);
             bgImage.Save();
 
             SceneDm sceneDm = SceneDm.CreateScene(game);
@@ -505,7 +505,7 @@ public class GameDm : BaseDm {
                 } else {
                     game.IncrementImageCounter();
                     string filenameImage = "image" + game.GetImageCounter().ToString();
-                    imageDm = new ImageDm(gameId : game.GetId(), name : filenameImage, path : sceneImage.image, type : 1);
+                    imageDm = new ImageDm(gameId : game.GetId(), name : filenameImage, path : sceneImage.image, type : ImageDm.TYPE_SCENE_PART);
                     imageDm.Save();
                     imagePathDic.Add(sceneImage.image, imageDm.GetId());
                 }
@@ -536,7 +536,7 @@ public class GameDm : BaseDm {
             foreach (ItemStateDto itemState in item.itemStates) {
                 game.IncrementImageCounter();
                 string filenameItem = "image" + game.GetImageCounter().ToString();
-                ImageDm imageDm = new ImageDm(gameId : game.GetId(), name : filenameItem, path : itemState.image, type : 2);
+                ImageDm imageDm = new ImageDm(gameId : game.GetId(), name : filenameItem, path : itemState.image, type : ImageDm.TYPE_ITEM);
                 imageDm.Save();
 
                 itemDm.IncrementStateCounter();

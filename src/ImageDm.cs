@@ -4,8 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 
 /// <summary>
-/// Data model for one image row. The type is one of the TYPE_ constants, and the import code writes
-/// them as the literals 0, 1 and 2.
+/// Data model for one image row. The type is one of the TYPE_ constants.
 /// </summary>
 public class ImageDm : BaseDm {
     public const int TYPE_SCENE = 0;

@@ -64,7 +64,7 @@ public class ImageEditController : BaseController
 
             // The name uses the game's image counter, while the file path uses the database id,
             // which exists only after the first Save.
-            var image = new ImageDm(-1, game.GetId(), "image" + game.GetImageCounter(), string.Empty, 1);
+            var image = new ImageDm(-1, game.GetId(), "image" + game.GetImageCounter(), string.Empty, ImageDm.TYPE_SCENE_PART);
             image.Save();
 
             var path = game.GetId() + "/image" + image.GetId() + ".jpg";

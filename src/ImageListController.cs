@@ -34,11 +34,11 @@ public class ImageListController : BaseController, IBackScreen
     /// Values are indexes into typeLabels; the dropdown position is mapped through currentTypes to
     /// get the image type.
     /// </summary>
-    int[] typesForOther = { 0, 1, 2};
+    int[] typesForOther = { ImageDm.TYPE_SCENE, ImageDm.TYPE_SCENE_PART, ImageDm.TYPE_ITEM };
     /// <summary>
     /// In scene-part mode the dropdown offers only scene part and default scene part.
     /// </summary>
-    int[] typesForScenePart = { 1, 3};
+    int[] typesForScenePart = { ImageDm.TYPE_SCENE_PART, ImageDm.TYPE_SCENE_PART_DEFAULT };
     int[] currentTypes;
     bool scenePartFlag = false;
 
@@ -123,7 +123,7 @@ public class ImageListController : BaseController, IBackScreen
 
     public void SetImageType(int type)
     {
-        if (type == 1)
+        if (type == ImageDm.TYPE_SCENE_PART)
         {
             scenePartFlag = true;
             currentTypes = typesForScenePart;
@@ -274,7 +274,7 @@ public class ImageListController : BaseController, IBackScreen
         Texture2D texture;
 
         //シーン部品の場合、座標調整が必要かどうか判定 シーン部品の場合だけカメラロールの画像使う。
-        if (currentTypes[TypeDropdown.value] == 1 && area.sizeDelta.x > tmpImage.width && area.sizeDelta.y > tmpImage.height)
+        if (currentTypes[TypeDropdown.value] == ImageDm.TYPE_SCENE_PART && area.sizeDelta.x > tmpImage.width && area.sizeDelta.y > tmpImage.height)
         {
              texture= tmpImage;
         }
@@ -381,7 +381,7 @@ public class ImageListController : BaseController, IBackScreen
         // on the second dropdown entry.
         if (scenePartFlag)
         {
-            if (currentTypes[TypeDropdown.value] == 1)
+            if (currentTypes[TypeDropdown.value] == ImageDm.TYPE_SCENE_PART)
             {
                 CameraRollButton.GetComponent<Button>().interactable = true;
             }
@@ -432,10 +432,10 @@ public class ImageListController : BaseController, IBackScreen
         //型紙のサイズを設定
         switch (num)
         {
-                case 0:
+                case ImageDm.TYPE_SCENE:
                 area.sizeDelta = new Vector2(450, 579);
                 break;
-                case 2:
+                case ImageDm.TYPE_ITEM:
                 area.sizeDelta = new Vector2(450, 450);
                 break;
                 default:
@@ -463,7 +463,7 @@ public class ImageListController : BaseController, IBackScreen
 
         // Type 1 keeps the whole image; other types crop to the template's aspect ratio around the
         // centre.
-        if (num == 1)
+        if (num == ImageDm.TYPE_SCENE_PART)
         {
             var colors = tmpImage.GetPixels(0, 0, tmpImage.width, tmpImage.height);
             Texture2D texture = new Texture2D(tmpImage.width, tmpImage.height);

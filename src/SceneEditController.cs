@@ -165,7 +165,7 @@ public class SceneEditController : SceneViewController, IBackScreen
       {
         var list = GameObject.FindObjectOfType<ImageListController>();
         list.SetGame(game);
-        list.SetImageType(1);
+        list.SetImageType(ImageDm.TYPE_SCENE_PART);
         list.SetBackScreen(this);
       });
       mode = "sceneImage";
@@ -180,7 +180,7 @@ public class SceneEditController : SceneViewController, IBackScreen
       var list = GameObject.FindObjectOfType<ImageListController>();
       list.SetGame(game);
       list.SetBackScreen(this);
-      list.SetImageType(0);
+      list.SetImageType(ImageDm.TYPE_SCENE);
       mode = "background";
     });
   }
@@ -254,7 +254,7 @@ public class SceneEditController : SceneViewController, IBackScreen
       {
         var list = GameObject.FindObjectOfType<ImageListController>();
         list.SetGame(game);
-        list.SetImageType(1);
+        list.SetImageType(ImageDm.TYPE_SCENE_PART);
         list.SetBackScreen(this);
         mode = "sceneImage";
       });

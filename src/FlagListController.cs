@@ -118,7 +118,7 @@ public class FlagListController : BaseController
             this.currentFlag = FlagDm.GetFlag(cell.Index);
             this.FlagNameInputField.text = this.currentFlag.GetName();
             // Type 1 is a counter (NUMBER) and 0 a flag. The toggle shows on for a counter.
-            this.TypeToggle.isOn = this.currentFlag.GetFlagType() == 1;
+            this.TypeToggle.isOn = this.currentFlag.GetFlagType() == FlagDm.FlagNumber;
             
         }
     }
@@ -140,7 +140,7 @@ public class FlagListController : BaseController
         {
             this.EditDialog.SetActive(false);
             this.currentFlag.SetName(FlagNameInputField.text);
-            var type = TypeToggle.isOn ? 1 : 0;
+            var type = TypeToggle.isOn ? FlagDm.FlagNumber : FlagDm.FlagBool;
             this.currentFlag.SetFlagType(type);
             this.currentFlag.Save();
             Global.changeFlag = true;
@@ -178,11 +178,11 @@ public class FlagListController : BaseController
         }
         else if (this.TypeDropdown.value == FlagListController.FLAG)
         {
-            flags = FlagDm.GetFlagsByType(this.game.GetId(), 0);
+            flags = FlagDm.GetFlagsByType(this.game.GetId(), FlagDm.FlagBool);
         }
         else
         {
-            flags = FlagDm.GetFlagsByType(this.game.GetId(), 1);
+            flags = FlagDm.GetFlagsByType(this.game.GetId(), FlagDm.FlagNumber);
         }
 
         foreach (var _flag in flags)

@@ -518,7 +518,7 @@ public class GameDm : BaseDm {
                     width : sceneImage.rect.width,
                     height : sceneImage.rect.height,
                     imageId : imageDm.GetId(),
-                    visible : sceneImage.visible == true ? 1 : 0
+                    visible : sceneImage.visible ? SceneImageDm.VISIBLE : SceneImageDm.INVISIBLE
                 );
                 sceneImageDm.Save();
                 sceneImageDic.Add(sceneImage.id, sceneImageDm.GetId());
@@ -556,7 +556,7 @@ public class GameDm : BaseDm {
 
         foreach (FlagDto flag in data.flags) {
             game.IncrementFlagCounter();
-            FlagDm flagDm = new FlagDm(gameId : game.GetId(), name : flag.name, type : flag.type == 0 ? 0 : 1);
+            FlagDm flagDm = new FlagDm(gameId : game.GetId(), name : flag.name, type : flag.type == FlagDm.FlagBool ? FlagDm.FlagBool : FlagDm.FlagNumber);
             flagDm.Save();
             flagDic.Add(flag.id, flagDm.GetId());
         }

@@ -154,7 +154,7 @@ public class SceneEditController : SceneViewController, IBackScreen
       currentSceneImage = new SceneImageDm(-1, scene.GetId(),
         pos.x - width / 2, pos.y - height / 2,
         width, height,
-        -1, 1
+        -1, SceneImageDm.VISIBLE
       );
       currentSceneImage.Save();
       Global.changeFlag = true;
@@ -275,7 +275,7 @@ public class SceneEditController : SceneViewController, IBackScreen
   private void showSceneImageLabel()
   {
     SceneImageVisibleButtonText.text = "表示/非表示切り替え（"
-      + (currentSceneImage.GetVisible() == 1 ? "表示" : "非表示")
+      + (currentSceneImage.GetVisible() == SceneImageDm.VISIBLE ? "表示" : "非表示")
       + "）";
   }
 

@@ -306,12 +306,11 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
                         sceneTransition.SetBackScreen(this);
                         if (process.GetProcessNum() == Process.IF_AND)
                         {
-                            // 0 selects the IF form and 1 the IF_ELSE form.
-                            sceneTransition.SetType(0);
+                            sceneTransition.SetType(IfListController.AND);
                         }
                         else
                         {
-                            sceneTransition.SetType(1);
+                            sceneTransition.SetType(IfListController.OR);
                         }
                         if (this.addType == "edit")
                         {

@@ -26,7 +26,7 @@ public class MakeGameListController : BaseController, IBackScreen
         // Used here as the initial draw: it closes the create dialog and fills the list.
         this.BackedProcess(-1);
 
-        GameCreateDialog.SetMaxSize(50);
+        GameCreateDialog.SetMaxSize(GameDm.MAX_GAME_NAME_SIZE);
 
         GameCreateDialog.SetAfterAction(new System.Action<string>((text) =>
         {

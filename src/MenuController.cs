@@ -199,7 +199,7 @@ public class MenuController : MonoBehaviour, IBackScreen
             if (PersistentUtil.GetCreatorName() == String.Empty)
             {
                 InputDialog.SetText("作成者名を入力してください。\n(公開されるため、本名はお控えください。)");
-                InputDialog.SetMaxSize(20);
+                InputDialog.SetMaxSize(GameConst.USER_NAME_MAX_LENGTH);
                 InputDialog.SetAfterAction(delegate (string text)
                 {
                     UploadDialog.SetActive(true);
@@ -244,7 +244,7 @@ public class MenuController : MonoBehaviour, IBackScreen
         if (PersistentUtil.GetCreatorName() == String.Empty)
         {
             InputDialog.SetText("作成者名を入力してください。\n(公開されるため、本名はお控えください。)");
-            InputDialog.SetMaxSize(20);
+            InputDialog.SetMaxSize(GameConst.USER_NAME_MAX_LENGTH);
             InputDialog.SetAfterAction(delegate (string text)
             {
                 UploadDialog.SetActive(true);
@@ -534,7 +534,7 @@ public class MenuController : MonoBehaviour, IBackScreen
     public void OnClickEditGameName()
     {
         InputDialog.SetText("ゲーム名を入力してください。");
-        InputDialog.SetMaxSize(50);
+        InputDialog.SetMaxSize(GameDm.MAX_GAME_NAME_SIZE);
         InputDialog.SetAfterAction(delegate (string text)
         {
             // An empty entry keeps the current name.

@@ -80,7 +80,7 @@ public class SettingsController : MonoBehaviour
 			case SETTINGS_USER_NAME:
 				this.UserNameDialog.Open();
 				this.UserNameDialog.SetText("作成者名を入力してください。\n(公開されるため、本名はお控えください。)");
-				this.UserNameDialog.SetMaxSize(20);
+				this.UserNameDialog.SetMaxSize(GameConst.USER_NAME_MAX_LENGTH);
 				this.UserNameDialog.SetInputField(PersistentUtil.GetCreatorName());
 				// The name is stored locally first and then sent; if the send fails, the local
 				// name is still changed.

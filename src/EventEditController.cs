@@ -217,7 +217,7 @@ public class EventEditController : MonoBehaviour, IBackScreen
             process.SetLevel(level);
             this.processes.Add(process);
 
-            var obj = Instantiate(this.TextCellPrefab) as GameObject;
+            var obj = Instantiate(this.TextCellPrefab);
             var cell = obj.GetComponent<TextCell>();
             string before = string.Empty;
             // Each nesting level indents the label by four spaces. For example, level 2 gives

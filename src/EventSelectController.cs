@@ -77,7 +77,7 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
                 (this.scene != null && p.GetViewType() == SCENE) || 
                 (this.itemState != null && p.GetViewType() == ITEM))
             {
-                var obj = Instantiate(this.TextCellPrefab) as GameObject;
+                var obj = Instantiate(this.TextCellPrefab);
                 var cell = obj.GetComponent<TextCell>();
                 cell.Text.text = p.GetLabel();
                 cell.Index = index;

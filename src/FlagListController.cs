@@ -187,7 +187,7 @@ public class FlagListController : BaseController
 
         foreach (var _flag in flags)
         {
-            var obj = Instantiate(this.TextCellPrefab) as GameObject;
+            var obj = Instantiate(this.TextCellPrefab);
             var cell = obj.GetComponent<TextCell>();
             cell.Text.text = _flag.GetName();
             cell.Index = _flag.GetId();

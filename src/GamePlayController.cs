@@ -131,7 +131,7 @@ public class GamePlayController : MonoBehaviour {
     yield return www.SendWebRequest();
     // Progress shows the share finished before this image, with the decimals cut off, e.g. 3 of 8
     // gives "37%".
-    DownloadProgress.text = ((float)index / (float)images.Count * 100).ToString().Split(new char[] {'.'})[0] + "%";
+    DownloadProgress.text = ((float)index / images.Count * 100).ToString().Split(new char[] {'.'})[0] + "%";
     if (www.isNetworkError || www.isHttpError) {
         print(www.error);
     }
@@ -169,7 +169,7 @@ public class GamePlayController : MonoBehaviour {
 
   void finishLoadImageFb(List<string> images) {
     count++;
-    DownloadProgress.text = ((float)count / (float)images.Count * 100).ToString().Split(new char[] {'.'})[0] + "%";
+    DownloadProgress.text = ((float)count / images.Count * 100).ToString().Split(new char[] {'.'})[0] + "%";
     // The build is triggered by texture count, not by the progress count, so it happens once all
     // distinct paths are present.
     if (textureDic.Count == images.Count) {
@@ -318,7 +318,7 @@ public class GamePlayController : MonoBehaviour {
       gameId = this.gameId
     });
     byte[] bodyRaw = Encoding.UTF8.GetBytes(json);
-    www.uploadHandler = (UploadHandler)new UploadHandlerRaw(bodyRaw);
+    www.uploadHandler = new UploadHandlerRaw(bodyRaw);
     www.downloadHandler = new DownloadHandlerBuffer();
     yield return www.SendWebRequest();
 

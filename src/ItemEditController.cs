@@ -42,7 +42,7 @@ public class ItemEditController : BaseController, IBackScreen
         DeleteDialog.SetText("削除しますか？");
         // The dialog's confirm action always goes to OnClickDeleteEventOk, which checks mode to
         // decide whether anything is deleted.
-        DeleteDialog.SetAfterAction(new System.Action(OnClickDeleteEventOk));
+        DeleteDialog.SetAfterAction(OnClickDeleteEventOk);
         DeleteDialog.Close();
     }
 
@@ -286,7 +286,7 @@ public class ItemEditController : BaseController, IBackScreen
 
         foreach (EventDm ev in events)
         {
-            GameObject obj = GameObject.Instantiate(EventImagePrefab) as GameObject;
+            GameObject obj = GameObject.Instantiate(EventImagePrefab);
             Image im = obj.GetComponent<Image>();
             obj.transform.SetParent(EventArea.transform, false);
 

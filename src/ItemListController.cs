@@ -28,7 +28,7 @@ public class ItemListController : BaseController, IBackScreen
     {
         this.showItems();
 
-        DeleteDialog.SetAfterAction(new System.Action(OnClickDeleteOk));
+        DeleteDialog.SetAfterAction(OnClickDeleteOk);
         DeleteDialog.Close();
         ErrorDialog.Close();
         ItemNameDialog.Close();
@@ -44,13 +44,13 @@ public class ItemListController : BaseController, IBackScreen
         ItemNameDialog.SetText("アイテム名を入力してください。");
         ItemNameDialog.SetMaxSize(20);
         // The rename dialog acts on currentItem, which OnLongPress set before the menu was shown.
-        ItemNameDialog.SetAfterAction(new System.Action<string>((text) =>
+        ItemNameDialog.SetAfterAction((text) =>
         {
             this.currentItem.SetName(text);
             this.currentItem.Save();
             Global.changeFlag = true;
             this.showItems();
-        }));
+        });
     }
 
     void Update()
@@ -209,7 +209,7 @@ public class ItemListController : BaseController, IBackScreen
 
         foreach (ItemDm im in items)
         {
-            GameObject obj = GameObject.Instantiate(ImageTextCellPrefab) as GameObject;
+            GameObject obj = GameObject.Instantiate(ImageTextCellPrefab);
             ImageTextCell cell = obj.GetComponent<ImageTextCell>();
 
             cell.SetParams(im.GetId(), im.GetName(), null);

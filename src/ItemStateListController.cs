@@ -23,7 +23,7 @@ public class ItemStateListController : BaseController, IBackScreen
     void Start()
     {
         this.showItemStates();
-        ItemDeleteDialog.SetAfterAction(new System.Action(OnClickDeleteOk));
+        ItemDeleteDialog.SetAfterAction(OnClickDeleteOk);
         ItemDeleteDialog.SetText("削除しますか？");
         ErrorDialog.Close();
         ItemDeleteDialog.Close();
@@ -164,7 +164,7 @@ public class ItemStateListController : BaseController, IBackScreen
 
         foreach (ItemStateDm state in states)
         {
-            GameObject obj = GameObject.Instantiate(ImageTextCellPrefab) as GameObject;
+            GameObject obj = GameObject.Instantiate(ImageTextCellPrefab);
             ImageTextCell cell = obj.GetComponent<ImageTextCell>();
 
             // Only the state matching the item's start state id gets the start mark.

@@ -20,7 +20,7 @@ public class MakeGameListController : BaseController, IBackScreen
 
     void Start()
     {
-        DeleteDialog.SetAfterAction(new System.Action(OnClickGameDeleteOk));
+        DeleteDialog.SetAfterAction(OnClickGameDeleteOk);
         DeleteDialog.Close();
 
         // Used here as the initial draw: it closes the create dialog and fills the list.
@@ -28,7 +28,7 @@ public class MakeGameListController : BaseController, IBackScreen
 
         GameCreateDialog.SetMaxSize(GameDm.MAX_GAME_NAME_SIZE);
 
-        GameCreateDialog.SetAfterAction(new System.Action<string>((text) =>
+        GameCreateDialog.SetAfterAction((text) =>
         {
             // An empty name creates nothing and the dialog simply ends.
             if (text != "")
@@ -36,7 +36,7 @@ public class MakeGameListController : BaseController, IBackScreen
                 GameDm game = GameDm.CreateGame(text);
                 this.moveToMenu(game);
             }
-        }));
+        });
     }
 
     void Update()
@@ -110,7 +110,7 @@ public class MakeGameListController : BaseController, IBackScreen
 
         foreach (GameDm gm in games)
         {
-            GameObject obj = GameObject.Instantiate(GameCellPrefab) as GameObject;
+            GameObject obj = GameObject.Instantiate(GameCellPrefab);
             GameCell cell = obj.GetComponent<GameCell>();
             cell.SetGame(gm);
             obj.transform.SetParent(ScrollViewContent.transform, false);

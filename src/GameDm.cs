@@ -452,8 +452,7 @@ public class GameDm : BaseDm {
         // The bundle is named after the game id. For example, gameId 2 reads "sample2" and file
         // filename + ".json".
         string bundleName = "sample" + gameId.ToString();
-        UnityEngine.Object obj = AssetBundleUtil.LoadAsset(bundleName, filename + ".json");
-        TextAsset ta = obj as TextAsset;
+        TextAsset ta = AssetBundleUtil.LoadAsset(bundleName, filename + ".json") as TextAsset;
         RootDto data = JsonUtility.FromJson<RootDto>(ta.text);
 
         GameDm game = GameDm.GetGame(gameId);
@@ -564,9 +563,7 @@ public class GameDm : BaseDm {
         // Processes are first saved without their scene, event or parent. Those links are filled
         // in below, once the events exist.
         foreach (ProcessDto process in data.processes) {
-            int gId = game.GetId();
-            string value = process.value;
-            ProcessDm processDm = new ProcessDm(gameId : gId, type : process.type, value : value);
+            ProcessDm processDm = new ProcessDm(gameId : game.GetId(), type : process.type, value : process.value);
             processDm.Save();
             processDic.Add(process.id, processDm.GetId());
         }
@@ -796,8 +793,7 @@ public class GameDm : BaseDm {
             // The bundle asset is named by the second path segment. For example, "x/a.png" loads
             // "a.png" and is written to "<gameId>/a.png".
             string imageFilename = path.Split('/')[1];
-            UnityEngine.Object obj2 = AssetBundleUtil.LoadAsset(bundleName, imageFilename);
-            Texture2D tex = obj2 as Texture2D;
+            Texture2D tex = AssetBundleUtil.LoadAsset(bundleName, imageFilename) as Texture2D;
             ImageUtil.WriteFile(gameId.ToString() + "/" + imageFilename, tex);
         }
 

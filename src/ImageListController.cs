@@ -182,11 +182,9 @@ public class ImageListController : BaseController, IBackScreen
         //ただの閲覧モードだったら
         else if (TypeDropdown.value == 0)
         {
-            var c = obj.GetComponent<ImageTextCell>();
-
-            if (c.IsSelected())
+            if (cell.IsSelected())
             {
-                c.SetSelected(false);
+                cell.SetSelected(false);
                 NewButtonArea.SetActive(true);
                 SubButtonArea.SetActive(false);
             }
@@ -199,11 +197,11 @@ public class ImageListController : BaseController, IBackScreen
                 }
 
                 //現在の画像
-                c.SetSelected(true);
+                cell.SetSelected(true);
                 NewButtonArea.SetActive(false);
                 SubButtonArea.SetActive(true);
                 //currentImageはどこでも使う
-                currentImage = ImageDm.GetImage(c.GetId());
+                currentImage = ImageDm.GetImage(cell.GetId());
             }
         }
 

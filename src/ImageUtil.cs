@@ -29,10 +29,8 @@ public class ImageUtil
 		//ディレクトリが存在しないなら作る
 		if (!System.IO.Directory.Exists (dataDir)) {
 			string dirPath = System.IO.Path.GetDirectoryName (path);
-			string fileName = System.IO.Path.GetFileName (path);
-			// The Substring drops the trailing slash, giving persistentDataPath + "/prodimages",
-			// so each segment can be appended as "/" + p.
-			var sb = Application.persistentDataPath + "/prodimages/".Substring(0, "/prodimages/".Length-1);
+			// Each segment is appended to persistentDataPath + "/prodimages" as "/" + p.
+			var sb = Application.persistentDataPath + "/prodimages";
 			// Missing directories are created one level at a time by splitting on '/'. For
 			// "a/b/c.jpg", prodimages/a is made, then prodimages/a/b.
 			string[] paths = dirPath.Split ('/');

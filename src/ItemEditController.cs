@@ -96,11 +96,10 @@ public class ItemEditController : BaseController, IBackScreen
         // drawView expects. drawView adds half of width and height back to find the centre.
         float x = centerX - delX / 2;
         float y = centerY - delY / 2;
-        float width = delY;
 
         // The three leading -1 arguments are passed as-is to EventDm, and the event is tied to
         // this state through itemStateId.
-        EventDm ev = new EventDm(-1, -1, -1, itemStateId, EventType.NORMAL, x, y, delX, width);
+        EventDm ev = new EventDm(-1, -1, -1, itemStateId, EventType.NORMAL, x, y, delX, delY);
         ev.Save();
         // Marks the project as modified after each save, which the other edit paths here also do.
         Global.changeFlag = true;

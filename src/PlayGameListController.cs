@@ -103,8 +103,7 @@ public class PlayGameListController : BaseController, IBackScreen
 		MenuDialog.SetActive(false);
 		// The game name can hold extra parts joined by "<sbsep>"; only the first part goes in the
 		// post. A name without the separator is used whole.
-		var d = currentGameHeader.gameName.Split(new string[] { "<sbsep>" }, StringSplitOptions.None);
-		string playGameName = d[0];
+		string playGameName = currentGameHeader.gameName.Split(new string[] { "<sbsep>" }, StringSplitOptions.None)[0];
 		string tweetText = playGameName + " " + PersistentUtil.GetBaseUrl() + "game/" + WWW.EscapeURL(currentGameHeader.gameId) + " #脱出ゲームメーカー";
 		Application.OpenURL("https://twitter.com/intent/tweet?text=" + WWW.EscapeURL(tweetText));
 	}

@@ -57,8 +57,6 @@ public class SceneEditController : SceneViewController, IBackScreen
     moveEvents["right"] = EventDm.GetEventByType(scene.GetId(), EventType.MOVE_RIGHT);
     moveEvents["bottom"] = EventDm.GetEventByType(scene.GetId(), EventType.MOVE_DOWN);
 
-    var moveTypes = new string[] { "left", "right", "bottom" };
-    int n = 0;
     foreach (var moveButton in moveButtons)
     {
       var longPressButton = moveButton.GetComponent<LongPressButton>();
@@ -66,7 +64,6 @@ public class SceneEditController : SceneViewController, IBackScreen
       longPressButton.onLongPress.AddListener(() => {
         OnLongPressMoveButton(objTag);
       });
-      n++;
     }
 
     drawView();
@@ -107,11 +104,8 @@ public class SceneEditController : SceneViewController, IBackScreen
     if (tapMode1 == TAPMODE1_EVENT)
     {
       int sceneId = scene.GetId();
-      float x = pos.y - height / 2;
-      float width2 = width;
-      float height2 = height;
       EventDm ev = new EventDm(-1, sceneId, -1, -1, EventType.NORMAL,
-        pos.x - width / 2, x, width2, height2
+        pos.x - width / 2, pos.y - height / 2, width, height
       );
 
       // 範囲内にイベントがあれば作成しない

@@ -133,16 +133,16 @@ public class EventEditController : MonoBehaviour, IBackScreen
                 }
             }
 
-            var before = this.AddInnerButton.GetComponent<Button>();
-            // Only IF and IF_ELSE can hold child steps, so "add inside" is enabled only for those.
+            var addInner = this.AddInnerButton.GetComponent<Button>();
+            // Only IF_AND and IF_OR can hold child steps, so "add inside" is enabled only for those.
             if (this.currentProcess.GetProcessType() == Process.IF_AND ||
                 this.currentProcess.GetProcessType() == Process.IF_OR)
             {
-                before.interactable = true;
+                addInner.interactable = true;
             }
             else
             {
-                before.interactable = false;
+                addInner.interactable = false;
             }
 
             var edit = this.EditButton.GetComponent<Button>();

@@ -411,14 +411,14 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
     public void OnClickFlagDialogOk()
     {
         // ActionDropdown index 0 is written as "t", and any other index as "f".
-        var ssss = this.currentFlag.GetId().ToString() + ":" + (this.ActionDropdown.value == 0 ? "t":"f");
+        var value = this.currentFlag.GetId().ToString() + ":" + (this.ActionDropdown.value == 0 ? "t":"f");
         if (this.addType == "edit")
         {
-            this.UpdateProcessDm(this.selectedProcess, ssss);
+            this.UpdateProcessDm(this.selectedProcess, value);
         }
         else
         {
-            this.CreateProcessDm(Process.FLAG, ssss);
+            this.CreateProcessDm(Process.FLAG, value);
         }
         this.BackedProcess(-1);
     }
@@ -441,8 +441,8 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
 
                 // When moving to a scene, a MOVE_DOWN event is created in the target scene if it
                 // has none, pointing back to the current scene.
-                var scene = EventDm.GetEventByType(id, EventType.MOVE_DOWN);
-                if (scene == null) {
+                var moveEvent = EventDm.GetEventByType(id, EventType.MOVE_DOWN);
+                if (moveEvent == null) {
                     EventDm.CreateMoveEvent(this.game.GetId(), id, this.scene.GetId(), EventType.MOVE_DOWN);
                 }
 

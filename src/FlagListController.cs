@@ -185,12 +185,12 @@ public class FlagListController : BaseController
             flags = FlagDm.GetFlagsByType(this.game.GetId(), FlagDm.FlagNumber);
         }
 
-        foreach (var _flag in flags)
+        foreach (var flag in flags)
         {
             var obj = Instantiate(this.TextCellPrefab);
             var cell = obj.GetComponent<TextCell>();
-            cell.Text.text = _flag.GetName();
-            cell.Index = _flag.GetId();
+            cell.Text.text = flag.GetName();
+            cell.Index = flag.GetId();
             obj.transform.SetParent(ScrollViewContent.transform, false);
 
             var button = obj.GetComponent<LongPressButton>();

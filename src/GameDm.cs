@@ -195,7 +195,7 @@ public class GameDm : BaseDm {
         List<ProcessDm> processesInGame = ProcessDm.GetProcessesInGame(this.id);
         foreach (ProcessDm process in processesInGame) {
             if (process.GetProcessType() == Process.CHANGE_IMAGE) {
-                // Throws when a sound value has no colon or the part after it is not a number.
+                // Throws when a change-image value has no colon or the part after it is not a number.
                 int imageId = int.Parse(process.GetValue().Split(':')[1]);
                 ImageDm imageDm = ImageDm.GetImage(imageId);
                 // If the image row no longer exists, imageDm is null and this line throws.

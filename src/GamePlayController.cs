@@ -446,14 +446,14 @@ public class GamePlayController : MonoBehaviour {
     showItems();
   }
 
-  public void ShowImage(int itemId) {
-    sceneImageDtos[itemId].visible = true;
-    sceneImages[itemId].SetActive(true);
+  public void ShowImage(int sceneImageId) {
+    sceneImageDtos[sceneImageId].visible = true;
+    sceneImages[sceneImageId].SetActive(true);
   }
 
-  public void HideImage(int itemId) {
-    sceneImageDtos[itemId].visible = false;
-    sceneImages[itemId].SetActive(false);
+  public void HideImage(int sceneImageId) {
+    sceneImageDtos[sceneImageId].visible = false;
+    sceneImages[sceneImageId].SetActive(false);
   }
 
   public void ChangeImage(int sceneImageId, int imageId) {

@@ -188,7 +188,7 @@ public class ImageDm : BaseDm {
 
     /// <summary>
     /// Returns false as soon as the image is in use as a scene background, a scene image, an item
-    /// state or a sound step. Returns true only when none of these use it.
+    /// state or a change-image step. Returns true only when none of these use it.
     /// </summary>
     public bool CheckDelete() {
         List<SceneDm> scenes = SceneDm.GetScenesInGame(this.gameId);
@@ -215,12 +215,12 @@ public class ImageDm : BaseDm {
             }
         }
 
-        List<ProcessDm> sounds = ProcessDm.GetProcessesInGame(this.gameId);
-        foreach (ProcessDm sound in sounds) {
-            if (sound.GetProcessType() == Process.CHANGE_IMAGE) {
+        List<ProcessDm> processes = ProcessDm.GetProcessesInGame(this.gameId);
+        foreach (ProcessDm process in processes) {
+            if (process.GetProcessType() == Process.CHANGE_IMAGE) {
                 // The image id of a change-image step comes after the colon. A malformed value throws
                 // here.
-                int imageId = int.Parse(sound.GetValue().Split(':')[1]);
+                int imageId = int.Parse(process.GetValue().Split(':')[1]);
                 if (imageId == this.id) return false;
             }
         }

@@ -134,13 +134,13 @@ public class ImageListController : BaseController, IBackScreen
 
             TypeDropdown.ClearOptions();
 
-            List<Dropdown.OptionData> dateList = new List<Dropdown.OptionData>();
+            List<Dropdown.OptionData> options = new List<Dropdown.OptionData>();
             foreach (var type2 in currentTypes)
             {
-                dateList.Add(new Dropdown.OptionData(typeLabels[type2]));
+                options.Add(new Dropdown.OptionData(typeLabels[type2]));
             }
 
-            TypeDropdown.AddOptions(dateList);
+            TypeDropdown.AddOptions(options);
 
             // In scene-part mode new images come only from the camera roll, and showImages enables
             // that button only for type 1.
@@ -424,11 +424,11 @@ public class ImageListController : BaseController, IBackScreen
         }
 
         //座標調整が必要かどうか判定
-        var num = currentTypes[TypeDropdown.value];
+        var type = currentTypes[TypeDropdown.value];
         var area = CameraRollImage.GetComponent<RectTransform>();
 
         //型紙のサイズを設定
-        switch (num)
+        switch (type)
         {
                 case ImageDm.TYPE_SCENE:
                 area.sizeDelta = new Vector2(450, 579);
@@ -461,7 +461,7 @@ public class ImageListController : BaseController, IBackScreen
 
         // Type 1 keeps the whole image; other types crop to the template's aspect ratio around the
         // centre.
-        if (num == ImageDm.TYPE_SCENE_PART)
+        if (type == ImageDm.TYPE_SCENE_PART)
         {
             var colors = tmpImage.GetPixels(0, 0, tmpImage.width, tmpImage.height);
             Texture2D texture = new Texture2D(tmpImage.width, tmpImage.height);

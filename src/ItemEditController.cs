@@ -81,12 +81,12 @@ public class ItemEditController : BaseController, IBackScreen
         int centerX = 0;
         int centerY = 0;
 
-        RectTransform backCanvasRect = Panel.GetComponent<RectTransform>();
-        RectTransform ItemCanvasRect = ItemImage.GetComponent<RectTransform>();
+        RectTransform panelRect = Panel.GetComponent<RectTransform>();
+        RectTransform itemImageRect = ItemImage.GetComponent<RectTransform>();
 
         // delX is the item image width as a fraction of the panel width. For example, an 800-wide
         // image on a 1600-wide panel gives 0.5.
-        float delX = ItemCanvasRect.sizeDelta.x / backCanvasRect.sizeDelta.x;
+        float delX = itemImageRect.sizeDelta.x / panelRect.sizeDelta.x;
         // A 16:9 proportion is applied to the width fraction. With delX 0.5 this gives delY
         // 0.28125.
         float delY = delX * 9f / 16f;
@@ -110,11 +110,11 @@ public class ItemEditController : BaseController, IBackScreen
 
         SceneManager.LoadSceneAsync("Scenes/Make/EventEdit", LoadSceneMode.Additive).AsObservable().Subscribe(_ =>
         {
-            var itemStateEditController = GameObject.FindObjectOfType<EventEditController>();
-            itemStateEditController.SetGame(game);
-            itemStateEditController.SetItemState(itemState);
-            itemStateEditController.SetEvent(ev);
-            itemStateEditController.SetBackScreen(this);
+            var eventEditController = GameObject.FindObjectOfType<EventEditController>();
+            eventEditController.SetGame(game);
+            eventEditController.SetItemState(itemState);
+            eventEditController.SetEvent(ev);
+            eventEditController.SetBackScreen(this);
         });
     }
 
@@ -237,12 +237,12 @@ public class ItemEditController : BaseController, IBackScreen
         float posX = (mousePos.x - (Screen.width / 2)) / Screen.width;
         float posY = (mousePos.y - (Screen.height / 2)) / Screen.height;
 
-        RectTransform backCanvasRect = this.GetComponent<RectTransform>();
-        RectTransform ItemCanvasRect = Panel.GetComponent<RectTransform>();
+        RectTransform canvasRect = this.GetComponent<RectTransform>();
+        RectTransform panelRect = Panel.GetComponent<RectTransform>();
 
-        Vector2 center = backCanvasRect.sizeDelta / 2 - ItemCanvasRect.sizeDelta / 2;
+        Vector2 center = canvasRect.sizeDelta / 2 - panelRect.sizeDelta / 2;
 
-        Vector3 ret = new Vector3(posX * backCanvasRect.sizeDelta.x / ItemCanvasRect.sizeDelta.x, posY * backCanvasRect.sizeDelta.y / ItemCanvasRect.sizeDelta.y);
+        Vector3 ret = new Vector3(posX * canvasRect.sizeDelta.x / panelRect.sizeDelta.x, posY * canvasRect.sizeDelta.y / panelRect.sizeDelta.y);
         return ret;
     }
 
@@ -270,8 +270,8 @@ public class ItemEditController : BaseController, IBackScreen
 
         else
         {
-            Image img1 = ItemImage.GetComponent<Image>();
-            img1.sprite = null;
+            Image img = ItemImage.GetComponent<Image>();
+            img.sprite = null;
         }
 
         foreach (Transform n in EventArea.transform)
@@ -289,7 +289,7 @@ public class ItemEditController : BaseController, IBackScreen
             Image im = obj.GetComponent<Image>();
             obj.transform.SetParent(EventArea.transform, false);
 
-            RectTransform backCanvasRect = Panel.GetComponent<RectTransform>();
+            RectTransform panelRect = Panel.GetComponent<RectTransform>();
             float x = ev.GetX();
             float y = ev.GetY();
             float width = ev.GetWidth();
@@ -298,8 +298,8 @@ public class ItemEditController : BaseController, IBackScreen
             RectTransform eventImageRect = obj.GetComponent<RectTransform>();
             // Event coordinates are fractions of the panel size. For example, x 0.1 and width 0.2
             // on a 1000-wide panel place the centre at (0.1+0.1)*1000 = 200.
-            eventImageRect.localPosition = new Vector3((x + width / 2) * backCanvasRect.sizeDelta.x, (y + height / 2) * backCanvasRect.sizeDelta.y, 0);
-            eventImageRect.sizeDelta = new Vector3(width * backCanvasRect.sizeDelta.x, height * backCanvasRect.sizeDelta.y);
+            eventImageRect.localPosition = new Vector3((x + width / 2) * panelRect.sizeDelta.x, (y + height / 2) * panelRect.sizeDelta.y, 0);
+            eventImageRect.sizeDelta = new Vector3(width * panelRect.sizeDelta.x, height * panelRect.sizeDelta.y);
 
             EventImage eventImage = obj.GetComponent<EventImage>();
             eventImage.SetEvent(ev);

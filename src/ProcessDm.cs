@@ -175,15 +175,15 @@ public class ProcessDm : BaseDm
             // "nothing", but the after-image must exist.
             case Process.CHANGE_IMAGE:
                 string beforeType = string.Empty;
-                string[] updateSceneUtil = value.Split (new char[]{':'});
-                SceneImageDm beforeSceneImage = SceneImageDm.GetSceneImage (int.Parse (updateSceneUtil [0]));
+                string[] values = value.Split (new char[]{':'});
+                SceneImageDm beforeSceneImage = SceneImageDm.GetSceneImage (int.Parse (values [0]));
                 ImageDm beforeImage = ImageDm.GetImage (beforeSceneImage.GetImageId ());
                 if (beforeImage == null) {
                     beforeType = "nothing";
                 } else {
                     beforeType = beforeImage.GetName ();
                 }
-                ImageDm afterImage = ImageDm.GetImage (int.Parse (updateSceneUtil [1]));
+                ImageDm afterImage = ImageDm.GetImage (int.Parse (values [1]));
                 processValueLabel = beforeType + "->" + afterImage.GetName ();
                 break;
             // Value is a space-separated list of conditions, joined with AND or OR according to
@@ -438,10 +438,9 @@ public class ProcessDm : BaseDm
             ProcessDto processDto;
             int id = (int)row ["id"];
             int type = (int)row ["type"];
-            // Named for the export field; it holds the stored value string unchanged.
-            string ingredients = (string)row ["value"];
+            string value = (string)row ["value"];
             int parent = (int)row ["parent_process_id"];
-            processDto = new ProcessDto (id, type, ingredients, null, parent);
+            processDto = new ProcessDto (id, type, value, null, parent);
             processIds.Add (processDto.id);
             processDtoDict [processDto.id] = processDto;
         }

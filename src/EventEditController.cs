@@ -80,19 +80,18 @@ public class EventEditController : MonoBehaviour, IBackScreen
     {
         var async = SceneManager.LoadSceneAsync("Scenes/Make/EventSelect", LoadSceneMode.Additive);
         var disposable = async.AsObservable().Subscribe(_ => {
-            var obj = FindObjectOfType<EventSelectController>();
-            var sceneTransition = obj.GetComponent<EventSelectController>();
-            sceneTransition.SetGame(this.game);
-            sceneTransition.SetScene(this.scene);
-            sceneTransition.SetItemState(this.itemState);
-            sceneTransition.SetEvnt(this.evnt);
+            var controller = FindObjectOfType<EventSelectController>();
+            controller.SetGame(this.game);
+            controller.SetScene(this.scene);
+            controller.SetItemState(this.itemState);
+            controller.SetEvnt(this.evnt);
             // The selection travels to the add screen, which uses it as the anchor for "before",
             // "after" and "inner" placement.
-            sceneTransition.SetSelectedProcess(this.currentProcess);
-            sceneTransition.SetBackScreen(this);
+            controller.SetSelectedProcess(this.currentProcess);
+            controller.SetBackScreen(this);
             // The flattened list is passed so the add screen can insert the new step and renumber
             // every step in display order.
-            sceneTransition.SetAddEventParams(type, this.processes);
+            controller.SetAddEventParams(type, this.processes);
         });
     }
 
@@ -171,15 +170,14 @@ public class EventEditController : MonoBehaviour, IBackScreen
     {
         var async = SceneManager.LoadSceneAsync("Scenes/Make/EventSelect", LoadSceneMode.Additive);
         var disposable = async.AsObservable().Subscribe(_ => {
-            var obj = FindObjectOfType<EventSelectController>();
-            var sceneTransition = obj.GetComponent<EventSelectController>();
-            sceneTransition.SetGame(this.game);
-            sceneTransition.SetScene(this.scene);
-            sceneTransition.SetItemState(this.itemState);
-            sceneTransition.SetEvnt(this.evnt);
-            sceneTransition.SetSelectedProcess(this.currentProcess);
-            sceneTransition.SetBackScreen(this);
-            sceneTransition.SetAddEventParams("edit", this.processes);
+            var controller = FindObjectOfType<EventSelectController>();
+            controller.SetGame(this.game);
+            controller.SetScene(this.scene);
+            controller.SetItemState(this.itemState);
+            controller.SetEvnt(this.evnt);
+            controller.SetSelectedProcess(this.currentProcess);
+            controller.SetBackScreen(this);
+            controller.SetAddEventParams("edit", this.processes);
         });
     }
 

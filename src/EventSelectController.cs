@@ -192,15 +192,14 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
                     var objs = FindObjectsOfType<SceneListController>();
                     // Several instances may be loaded at once, so the last one found is taken as
                     // the newly loaded scene.
-                    var obj = objs[objs.Length - 1];
-                    var sceneTransition = obj.GetComponent<SceneListController>();
-                    sceneTransition.SetGame(this.game);
-                    sceneTransition.SetSelectModeFlag(true);
-                    sceneTransition.SetBackScreen(this);
-                    sceneTransition.SetSelectedScene(this.scene);
+                    var controller = objs[objs.Length - 1];
+                    controller.SetGame(this.game);
+                    controller.SetSelectModeFlag(true);
+                    controller.SetBackScreen(this);
+                    controller.SetSelectedScene(this.scene);
                     if (this.addType == "edit")
                     {
-                       sceneTransition.SetBackDoNothing(this);
+                       controller.SetBackDoNothing(this);
                     }
                 });
                 break;
@@ -228,15 +227,14 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
                 var async2 = SceneManager.LoadSceneAsync("Scenes/Make/FlagList", LoadSceneMode.Additive);
                 var asyncDisposable2 = async2.AsObservable().Subscribe(_ => {
                     var objs = FindObjectsOfType<FlagListController>();
-                    var obj = objs[objs.Length - 1];
-                    var sceneTransition = obj.GetComponent<FlagListController>();
-                    sceneTransition.SetGame(this.game);
-                    sceneTransition.SetFlagType(FlagListController.NUMBER);
-                    sceneTransition.SetSelectModeFlag(true);
-                    sceneTransition.SetBackScreen(this);
+                    var controller = objs[objs.Length - 1];
+                    controller.SetGame(this.game);
+                    controller.SetFlagType(FlagListController.NUMBER);
+                    controller.SetSelectModeFlag(true);
+                    controller.SetBackScreen(this);
                     if (this.addType == "edit")
                     {
-                       sceneTransition.SetBackDoNothing(this);
+                       controller.SetBackDoNothing(this);
                     }
                 });
                 break;
@@ -244,14 +242,13 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
                 var async3 = SceneManager.LoadSceneAsync("Scenes/Make/ItemListSelect", LoadSceneMode.Additive);
                 var asyncDisposable3 = async3.AsObservable().Subscribe(_ => {
                     var objs = FindObjectsOfType<ItemListController>();
-                    var obj = objs[objs.Length - 1];
-                    var sceneTransition = obj.GetComponent<ItemListController>();
-                    sceneTransition.SetGame(this.game);
-                    sceneTransition.SetSelectModeFlag(true);
-                    sceneTransition.SetBackScreen(this);
+                    var controller = objs[objs.Length - 1];
+                    controller.SetGame(this.game);
+                    controller.SetSelectModeFlag(true);
+                    controller.SetBackScreen(this);
                     if (this.addType == "edit")
                     {
-                       sceneTransition.SetBackDoNothing(this);
+                       controller.SetBackDoNothing(this);
                     }
                 });
                 break;
@@ -264,16 +261,15 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
             case Process.CHANGE_STATE:
                 var async6 = SceneManager.LoadSceneAsync("Scenes/Make/ItemStateList", LoadSceneMode.Additive);
                 var asyncDisposable6 = async6.AsObservable().Subscribe(_ => {
-                    var obj = FindObjectOfType<ItemStateListController>();
-                    var sceneTransition = obj.GetComponent<ItemStateListController>();
-                    sceneTransition.SetGame(this.game);
+                    var controller = FindObjectOfType<ItemStateListController>();
+                    controller.SetGame(this.game);
                     var item = ItemDm.GetItem(this.itemState.GetItemId());
-                    sceneTransition.SetItem(item);
-                    sceneTransition.SetBackScreen(this);
-                    sceneTransition.SetSelectModeFlag(true);
+                    controller.SetItem(item);
+                    controller.SetBackScreen(this);
+                    controller.SetSelectModeFlag(true);
                     if (this.addType == "edit")
                     {
-                       sceneTransition.SetBackDoNothing(this);
+                       controller.SetBackDoNothing(this);
                     }
                 });
                 break;
@@ -300,21 +296,20 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
                 {
                     var async4 = SceneManager.LoadSceneAsync("Scenes/Make/IfList", LoadSceneMode.Additive);
                     var asyncDisposable4 = async4.AsObservable().Subscribe(_ => {
-                        var obj = FindObjectOfType<IfListController>();
-                        var sceneTransition = obj.GetComponent<IfListController>();
-                        sceneTransition.SetGame(this.game);
-                        sceneTransition.SetBackScreen(this);
+                        var controller = FindObjectOfType<IfListController>();
+                        controller.SetGame(this.game);
+                        controller.SetBackScreen(this);
                         if (process.GetProcessNum() == Process.IF_AND)
                         {
-                            sceneTransition.SetType(IfListController.AND);
+                            controller.SetType(IfListController.AND);
                         }
                         else
                         {
-                            sceneTransition.SetType(IfListController.OR);
+                            controller.SetType(IfListController.OR);
                         }
                         if (this.addType == "edit")
                         {
-                            sceneTransition.SetProcess(this.selectedProcess);
+                            controller.SetProcess(this.selectedProcess);
                         }
                     });
                 }
@@ -329,12 +324,11 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
                 var async7 = SceneManager.LoadSceneAsync("Scenes/Make/SoundSelect", LoadSceneMode.Additive);
                 var asyncDisposable7 = async7.AsObservable().Subscribe(_ => {
                     var objs = FindObjectsOfType<SoundSelectController>();
-                    var obj = objs[objs.Length - 1];
-                    var sceneTransition = obj.GetComponent<SoundSelectController>();
-                    sceneTransition.SetBackScreen(this);
+                    var controller = objs[objs.Length - 1];
+                    controller.SetBackScreen(this);
                     if (this.addType == "edit")
                     {
-                       sceneTransition.SetBackDoNothing(this);
+                       controller.SetBackDoNothing(this);
                     }
                 });
                 break;
@@ -387,15 +381,14 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
         var async5 = SceneManager.LoadSceneAsync("Scenes/Make/FlagList", LoadSceneMode.Additive);
         var asyncDisposable5 = async5.AsObservable().Subscribe(_ => {
             var objs = FindObjectsOfType<FlagListController>();
-            var obj = objs[objs.Length - 1];
-            var sceneTransition = obj.GetComponent<FlagListController>();
-            sceneTransition.SetGame(this.game);
-            sceneTransition.SetFlagType(FlagListController.FLAG);
-            sceneTransition.SetSelectModeFlag(true);
-            sceneTransition.SetBackScreen(this);
+            var controller = objs[objs.Length - 1];
+            controller.SetGame(this.game);
+            controller.SetFlagType(FlagListController.FLAG);
+            controller.SetSelectModeFlag(true);
+            controller.SetBackScreen(this);
             if (this.addType == "edit")
             {
-               sceneTransition.SetBackDoNothing(this);
+               controller.SetBackDoNothing(this);
             }
         });
     }
@@ -598,14 +591,13 @@ public class EventSelectController : MonoBehaviour, IBackScreen, IBackDoNothing
         var async5 = SceneManager.LoadSceneAsync("Scenes/Make/SceneImageSelect", LoadSceneMode.Additive);
         var asyncDisposable5 = async5.AsObservable().Subscribe(_ => {
             var objs = FindObjectsOfType<SceneImageSelectController>();
-            var obj = objs[objs.Length - 1];
-            var sceneTransition = obj.GetComponent<SceneImageSelectController>();
-            sceneTransition.SetGame(this.game);
-            sceneTransition.SetScene(this.scene);
-            sceneTransition.SetBackScreen(this);
+            var controller = objs[objs.Length - 1];
+            controller.SetGame(this.game);
+            controller.SetScene(this.scene);
+            controller.SetBackScreen(this);
             if (this.addType == "edit")
             {
-               sceneTransition.SetBackDoNothing(this);
+               controller.SetBackDoNothing(this);
             }
         });
     }
